@@ -48,10 +48,10 @@ public sealed class HarService
         // Request headers with blank names are dropped; null values become empty strings so every
         // exported header has a value.
         var requestHeaders = testSuite.Headers
-            .Where(h => !string.IsNullOrWhiteSpace(h.Key))
+            .Where(h => !string.IsNullOrWhiteSpace(h.Name))
             .Select(h => new HarHeader
             {
-                Name = h.Key,
+                Name = h.Name,
                 Value = h.Value ?? string.Empty
             })
             .ToList();

@@ -12,6 +12,7 @@ namespace Engine
         PATCH,
         DELETE,
         TRACE,
-        OPTIONS
+        OPTIONS,
+        HEAD
     }
 }

@@ -23,6 +23,7 @@ namespace Engine
         /// <summary>
         /// All enum members, in declaration order, for picking an operator.
         /// </summary>
+        [System.Text.Json.Serialization.JsonIgnore]
         public IEnumerable<ComparisonOperator> Operators =>
             Enum.GetValues(typeof(ComparisonOperator)).Cast<ComparisonOperator>();
 

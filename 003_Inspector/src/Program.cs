@@ -108,6 +108,7 @@ namespace Inspector
                         var apiClient = credentialsStore != null
                             ? new RestApiClient(credentialsStore)
                             : new RestApiClient();
+                        apiClient.SetHeaders(testSuite.Headers);
 
                         // Make the API call
                         var requestContent = new System.Net.Http.StringContent(body ?? string.Empty, Encoding.UTF8, "application/json");
@@ -126,7 +127,7 @@ namespace Inspector
                                 // When the call itself throws, every test in the suite is counted
                                 // as failed, so the totals still cover every loaded test. For
                                 // example, 4 loaded tests add 4 to both Total and Failed.
-                                test.Result = TestItem.TestResult.Fail;
+                                test.Result = TestItem.TestResult.Failed;
                                 totalTests++;
                                 failedTests++;
                             }
@@ -141,10 +142,10 @@ namespace Inspector
                             try
                             {
                                 test.Result = testRunner.Run(test, apiResponse);
-                                string status = test.Result == TestItem.TestResult.Pass ? "PASSED" : "FAILED";
+                                string status = test.Result == TestItem.TestResult.Passed ? "PASSED" : "FAILED";
                                 logger.Info($"Test [{test.Type}] with operator [{test.Operator}] expecting [{test.Value}]: {status}");
 
-                                if (test.Result == TestItem.TestResult.Pass)
+                                if (test.Result == TestItem.TestResult.Passed)
                                     passedTests++;
                                 else
                                 {
@@ -158,7 +159,7 @@ namespace Inspector
                                 // failedTests grows. Passed + Failed therefore always equals
                                 // Total.
                                 logger.Error($"Test execution failed: {testEx.Message}");
-                                test.Result = TestItem.TestResult.Fail;
+                                test.Result = TestItem.TestResult.Failed;
                                 failedTests++;
                                 anyFailed = true;
                             }

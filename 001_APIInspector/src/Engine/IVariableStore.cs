@@ -6,7 +6,7 @@ namespace Engine;
 /// <remarks>Use this interface to manage variables that persist during a session or are organized into named
 /// collections. Implementations may provide thread safety and concurrent access, depending on their internal design.
 /// Variable names are typically case-sensitive, but this may vary by implementation.</remarks>
-public interface IVariableStore
+public partial interface IVariableStore
 {
     /// <summary>
     /// Gets or sets the value of the variable with the specified name.

@@ -22,6 +22,20 @@ public class VariableStore : IVariableStore
     private readonly ConcurrentDictionary<string, string> _collection = [];
 
     /// <summary>
+    /// Resolves "$env.NAME" and "$credentials.key" names; empty for the parameterless store.
+    /// </summary>
+    private readonly IReadOnlyList<IPlaceholderResolver> _resolvers = [];
+
+    public VariableStore()
+    {
+    }
+
+    public VariableStore(ICredentialsStore credentialsStore)
+    {
+        _resolvers = PlaceholderResolvers.Create(credentialsStore);
+    }
+
+    /// <summary>
     /// Gets or sets the value of a runtime variable or collection variable by name.
     /// </summary>
     /// <remarks>The indexer first attempts to retrieve the value from the runtime variables. If not found,
@@ -121,4 +135,19 @@ public class VariableStore : IVariableStore
     /// </summary>
     /// <param name="name">The variable name to remove.</param>
     public void RemoveCollection(string name) => _collection.TryRemove(name, out _);
+
+    /// <summary>
+    /// "$"-prefixed names go to the placeholder resolvers; any other name is read through the
+    /// indexer, so dynamic names come first, then runtime, then collection variables.
+    /// </summary>
+    public bool TryResolve(string name, out string? value)
+    {
+        value = name.StartsWith('$') ? PlaceholderResolvers.Resolve(_resolvers, name) : this[name];
+        return value != null;
+    }
+
+    /// <summary>
+    /// Drops every runtime variable; collection variables stay.
+    /// </summary>
+    public void ClearRuntime() => _runtime.Clear();
 }

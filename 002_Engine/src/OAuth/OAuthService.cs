@@ -341,7 +341,7 @@ public class OAuthService : IOAuthService
         }
     }
 
-    private string BuildAuthorizationUrl(OAuthConfig config, string codeChallenge, string codeChallengeMethod)
+    internal string BuildAuthorizationUrl(OAuthConfig config, string codeChallenge, string codeChallengeMethod)
     {
         var urlBuilder = new StringBuilder(config.AuthorizationUrl);
         urlBuilder.Append(config.AuthorizationUrl.Contains("?") ? "&" : "?");

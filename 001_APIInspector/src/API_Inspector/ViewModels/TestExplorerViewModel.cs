@@ -477,7 +477,7 @@ internal class TestExplorerViewModel : BindableBase, ITestExplorerRefresher
                         try
                         {
                             var result = _testRunner.Run(test, response);
-                            if (result == TestItem.TestResult.Pass)
+                            if (result == TestItem.TestResult.Passed)
                             {
                                 fileItem.PassedTestCount++;
                                 if (showIterationChildren)
