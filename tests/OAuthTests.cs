@@ -1,0 +1,167 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Web;
+using Engine.OAuth;
+
+namespace Tests;
+
+public class OAuthTests
+{
+    private sealed class CodeListener(string? code) : IAuthorizationCodeListener
+    {
+        public string? RedirectUri { get; private set; }
+
+        public Task<string?> ListenForAuthorizationCodeAsync(string redirectUri, TimeSpan timeout)
+        {
+            RedirectUri = redirectUri;
+            return Task.FromResult(code);
+        }
+    }
+
+    private static LoopbackServer TokenEndpoint(string json = "{\"access_token\":\"at-1\",\"refresh_token\":\"rt-1\",\"expires_in\":3600}", int status = 200) =>
+        new(_ => (status, "application/json", json));
+
+    private static System.Collections.Specialized.NameValueCollection Form(LoopbackServer server, int index = 0) =>
+        HttpUtility.ParseQueryString(server.Requests[index].Body);
+
+    [Fact]
+    public async Task AuthorizationCodeFlow_ExchangesTheRedirectedCodeForAToken()
+    {
+        using var server = TokenEndpoint();
+        var listener = new CodeListener("code-7");
+        var config = new OAuthConfig
+        {
+            GrantType = OAuthGrantType.AuthorizationCode,
+            AuthorizationUrl = server.Url + "/authorize",
+            TokenUrl = server.Url + "/token",
+            ClientId = "client",
+            ClientSecret = "secret",
+            RedirectUri = "http://127.0.0.1:9/callback",
+            ExtraParameters = "{\"audience\":\"api\"}"
+        };
+
+        var result = await new OAuthService(new HttpClient(), listener).AuthorizeAsync(config);
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal("at-1", result.AccessToken);
+        Assert.Equal("rt-1", result.RefreshToken);
+        Assert.Equal(config.RedirectUri, listener.RedirectUri);
+        var form = Form(server);
+        Assert.Equal("authorization_code", form["grant_type"]);
+        Assert.Equal("code-7", form["code"]);
+        Assert.Equal(config.RedirectUri, form["redirect_uri"]);
+
+        Assert.False((await new OAuthService(new HttpClient(), new CodeListener(null)).AuthorizeAsync(config)).Success);
+        config.AuthorizationUrl = string.Empty;
+        Assert.False((await new OAuthService(new HttpClient(), listener).AuthorizeAsync(config)).Success);
+        Assert.Single(server.Requests);
+    }
+
+    [Fact]
+    public async Task LocalhostListener_ReturnsTheCodeOfTheLoopbackRedirect()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var redirectUri = $"http://127.0.0.1:{port}/callback";
+
+        var codeTask = new LocalhostAuthorizationCodeListener().ListenForAuthorizationCodeAsync(redirectUri, TimeSpan.FromSeconds(10));
+        await Task.Delay(200);
+        var page = await new HttpClient().GetAsync(redirectUri + "?code=abc&state=s");
+
+        Assert.Equal("abc", await codeTask);
+        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+    }
+
+    [Fact]
+    public async Task ClientCredentialsAndRefresh_PostTheirGrantsToTheTokenEndpoint()
+    {
+        using var server = TokenEndpoint();
+        var service = new OAuthService(new HttpClient());
+        var config = new OAuthConfig
+        {
+            GrantType = OAuthGrantType.ClientCredentials,
+            TokenUrl = server.Url + "/token",
+            ClientId = "client",
+            ClientSecret = "secret",
+            Scope = "read write"
+        };
+
+        var token = await service.AuthorizeAsync(config);
+        var refreshed = await service.RefreshAsync(token, config);
+
+        Assert.True(token.Success);
+        Assert.True(refreshed.Success);
+        Assert.Equal("client_credentials", Form(server, 0)["grant_type"]);
+        Assert.Equal("read write", Form(server, 0)["scope"]);
+        Assert.Equal("refresh_token", Form(server, 1)["grant_type"]);
+        Assert.Equal("rt-1", Form(server, 1)["refresh_token"]);
+    }
+
+    [Fact]
+    public async Task TokenEndpointErrors_GiveFailedResults()
+    {
+        var config = new OAuthConfig { GrantType = OAuthGrantType.ClientCredentials, ClientId = "c", ClientSecret = "s" };
+
+        using (var errorBody = TokenEndpoint("{\"error\":\"invalid_client\",\"error_description\":\"bad secret\"}"))
+        {
+            config.TokenUrl = errorBody.Url + "/token";
+            var result = await new OAuthService(new HttpClient()).AuthorizeAsync(config);
+            Assert.False(result.Success);
+            Assert.Equal("invalid_client: bad secret", result.ErrorMessage);
+        }
+
+        using (var serverError = TokenEndpoint("oops", 500))
+        {
+            config.TokenUrl = serverError.Url + "/token";
+            var result = await new OAuthService(new HttpClient()).AuthorizeAsync(config);
+            Assert.False(result.Success);
+            Assert.Equal("oops", result.RawResponse);
+        }
+    }
+
+    [Fact]
+    public async Task DeviceCodeFlow_PollsUntilTheTokenIsIssued()
+    {
+        var polls = 0;
+        using var server = new LoopbackServer(r =>
+        {
+            if (!r.Body.Contains("grant_type"))
+                return (200, "application/json", "{\"device_code\":\"d\",\"user_code\":\"U-1\",\"verification_uri\":\"http://127.0.0.1/device\",\"interval\":0}");
+            return ++polls < 3
+                ? (400, "application/json", "{\"error\":\"authorization_pending\"}")
+                : (200, "application/json", "{\"access_token\":\"dev-token\"}");
+        });
+        DeviceCodeInfo? shown = null;
+
+        var result = await new DeviceCodeFlowHandler(new HttpClient()).AuthorizeAsync(
+            new OAuthConfig { TokenUrl = server.Url + "/device", ClientId = "c" },
+            info => { shown = info; return Task.CompletedTask; },
+            TimeSpan.FromSeconds(10));
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal("dev-token", result.AccessToken);
+        Assert.Equal("U-1", shown!.UserCode);
+        Assert.Equal(3, polls);
+    }
+
+    [Fact]
+    public async Task TokenManager_RefreshesATokenThatIsExpiring()
+    {
+        using var server = TokenEndpoint("{\"access_token\":\"new\",\"expires_in\":3600}");
+        var config = new OAuthConfig { TokenUrl = server.Url + "/token", ClientId = "c" };
+        var manager = new OAuthTokenManager(new OAuthService(new HttpClient()));
+        var changes = new List<TokenStateChange>();
+        manager.TokenStateChanged += (_, e) => changes.Add(e.StateChange);
+
+        manager.SetToken(OAuthTokenResult.CreateSuccess("fresh", 3600, "rt"));
+        Assert.Equal("fresh", (await manager.GetValidTokenAsync(config))!.AccessToken);
+        Assert.Empty(server.Requests);
+
+        manager.SetToken(OAuthTokenResult.CreateSuccess("old", 30, "rt"));
+        Assert.Equal("new", (await manager.GetValidTokenAsync(config))!.AccessToken);
+        Assert.Equal("new", manager.GetAccessToken());
+        Assert.Equal(new[] { TokenStateChange.Obtained, TokenStateChange.Obtained, TokenStateChange.Refreshed }, changes);
+    }
+}
