@@ -1,4 +1,4 @@
-using LanguageDiscovery;
+using static API_Inspector.LanguageDiscovery;
 using log4net;
 using log4net.Appender;
 using log4net.Config;
@@ -14,10 +14,9 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Threading;
 using Engine;
+using Engine.OAuth;
 using log4net.Core;
 using Prism.Ioc;
-using Prism.Modularity;
-using Prism.Navigation;
 using Prism.Navigation.Regions;
 using Prism.Unity;
 using API_Inspector.ViewModels;
@@ -232,7 +231,13 @@ namespace API_Inspector
             log.Info($"Application launch: {launches}");
             API_Inspector.Properties.Settings.Default.AppLaunches = launches;
             API_Inspector.Properties.Settings.Default.Save();
-            
+
+            // Asked once: either answer sets a setting that keeps the dialog away afterwards.
+            if (!API_Inspector.Properties.Settings.Default.EmailProvided &&
+                !API_Inspector.Properties.Settings.Default.EmailDialogDismissed)
+            {
+                new EmailCaptureDialog { Owner = MainWindow }.ShowDialog();
+            }
         }
 
         /// <summary>
@@ -246,8 +251,9 @@ namespace API_Inspector
         protected override void RegisterTypes(IContainerRegistry containerRegistry)
         {
             //// 2. Credentials Loader
+            // The folder is read on every load, so Open Folder reloads the chosen folder's file.
             containerRegistry.RegisterSingleton<ICredentialsLoader>(
-                 c => new CredentialsLoader(API_Inspector.Properties.Settings.Default.WorkFolder));
+                 c => new CredentialsLoader(() => API_Inspector.Properties.Settings.Default.WorkFolder));
 
             // 2.5 Credentials Store
             containerRegistry.RegisterSingleton<ICredentialsStore>(c =>
@@ -282,6 +288,9 @@ namespace API_Inspector
                 c => new TestRunner(
                     c.Resolve<IVariableStore>()));
 
+            // 5.5 Test Repository
+            containerRegistry.RegisterSingleton<ITestRepository, FileTestRepository>();
+
             // 6. Test Suite
             containerRegistry.RegisterSingleton<ITestSuite>(
                 c => new TestSuite(
@@ -290,13 +299,34 @@ namespace API_Inspector
                     c.Resolve<IVariableStore>()));
             
             // 7. Test Explorer View Model
-            containerRegistry.RegisterSingleton<TestExplorerViewModel>(c => c.Resolve<TestExplorerViewModel>());
+            containerRegistry.RegisterSingleton<TestExplorerViewModel, TestExplorerViewModel>();
+            containerRegistry.RegisterSingleton<ITestExplorerRefresher>(c => c.Resolve<TestExplorerViewModel>());
+
+            // 8. Shell services, shared by every view that asks for them
+            containerRegistry.RegisterSingleton<IStatusBarService, StatusBarService>();
+            containerRegistry.RegisterSingleton<IPopOutService, PopOutService>();
+            containerRegistry.RegisterSingleton<IMockApiServerService, MockApiServerService>();
+            containerRegistry.RegisterSingleton<IOAuthService>(c => new OAuthService());
+            containerRegistry.RegisterSingleton<RegionNavigationTracker, RegionNavigationTracker>();
+            containerRegistry.RegisterSingleton<LogViewViewModel, LogViewViewModel>();
+            containerRegistry.RegisterSingleton<RequestViewModel, RequestViewModel>();
+            containerRegistry.RegisterSingleton<AuthorizationViewModel, AuthorizationViewModel>();
 
             containerRegistry.RegisterSingleton<QueryParamsViewModel>(
                 c => new QueryParamsViewModel(
                     c.Resolve<ITestSuite>(),
                     c.Resolve<IPopOutService>(),
                     c.Resolve<RequestViewModel>()));
+
+            // 9. Views, under the names the menu and NavigationOrder navigate to
+            containerRegistry.RegisterForNavigation<LogView>("LogView");
+            containerRegistry.RegisterForNavigation<About>("About");
+            containerRegistry.RegisterForNavigation<Assertions>("Assertions");
+            containerRegistry.RegisterForNavigation<Authorization>("Authorization");
+            containerRegistry.RegisterForNavigation<AuthNone>("AuthNone");
+            containerRegistry.RegisterForNavigation<AuthBasic>("AuthBasic");
+            containerRegistry.RegisterForNavigation<AuthBearer>("AuthBearer");
+            containerRegistry.RegisterForNavigation<OAuthPanel>("OAuthPanel");
         }
 
         /// <summary>

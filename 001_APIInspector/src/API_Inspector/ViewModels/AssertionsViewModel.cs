@@ -434,7 +434,7 @@ public class AssertionsViewModel : BindableBase
         quickTests.Add(new TestItem
         {
             Type = TestType.StatusCode,
-            Operator = ComparisonOperator.EqualTo,
+            Operator = ComparisonOperator.Equals,
             Value = statusCode.ToString()
         });
 
@@ -442,7 +442,7 @@ public class AssertionsViewModel : BindableBase
         quickTests.Add(new TestItem
         {
             Type = TestType.ResponseTime,
-            Operator = ComparisonOperator.LessThanOrEqualTo,
+            Operator = ComparisonOperator.LessThanOrEqual,
             Value = "1000"
         });
 
@@ -476,7 +476,7 @@ public class AssertionsViewModel : BindableBase
                     {
                         Type = TestType.JsonPath,
                         Option = "$",
-                        Operator = ComparisonOperator.GreaterThanOrEqualTo,
+                        Operator = ComparisonOperator.GreaterThanOrEqual,
                         Value = "1"
                     });
 
@@ -507,7 +507,7 @@ public class AssertionsViewModel : BindableBase
                             {
                                 Type = TestType.JsonPath,
                                 Option = propertyPath,
-                                Operator = ComparisonOperator.GreaterThanOrEqualTo,
+                                Operator = ComparisonOperator.GreaterThanOrEqual,
                                 Value = "0"
                             });
                         }

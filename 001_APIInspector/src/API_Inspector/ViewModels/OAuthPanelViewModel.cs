@@ -61,7 +61,7 @@ namespace API_Inspector.ViewModels
 
         // Token status properties
         public bool IsAuthorizationCodeFlow => OAuthConfig.GrantType == OAuthGrantType.AuthorizationCode ||
-                                               OAuthConfig.GrantType == OAuthGrantType.AuthorizationCodeWithPKCE;
+                                               OAuthConfig.GrantType == OAuthGrantType.AuthorizationCodePKCE;
 
         public bool IsDeviceCodeFlow => OAuthConfig.GrantType == OAuthGrantType.DeviceCode;
 
