@@ -319,6 +319,12 @@ namespace API_Inspector
                     c.Resolve<RequestViewModel>()));
 
             // 9. Views, under the names the menu and NavigationOrder navigate to
+            containerRegistry.RegisterForNavigation<Request>("Request");
+            containerRegistry.RegisterForNavigation<QueryParams>("QueryParams");
+            containerRegistry.RegisterForNavigation<Variables>("Variables");
+            containerRegistry.RegisterForNavigation<TestExplorer>("TestExplorer");
+            containerRegistry.RegisterForNavigation<Settings>("Settings");
+            containerRegistry.RegisterForNavigation<MockApiServer>("MockApiServer");
             containerRegistry.RegisterForNavigation<LogView>("LogView");
             containerRegistry.RegisterForNavigation<About>("About");
             containerRegistry.RegisterForNavigation<Assertions>("Assertions");
