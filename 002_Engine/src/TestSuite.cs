@@ -101,12 +101,14 @@ namespace Engine
             _headers.Clear();
             _headers.AddRange(headers);
             IsDirty = true;
+            OnPropertyChanged(nameof(Headers));
         }
 
         public void ClearHeaders()
         {
             _headers.Clear();
             IsDirty = true;
+            OnPropertyChanged(nameof(Headers));
         }
 
         public void SetQueryParams(IEnumerable<(bool Enabled, string Key, string Value)> queryParams)
@@ -188,6 +190,7 @@ namespace Engine
             Settings(file.RequestUrl, file.RequestBody, file.SelectedAction, _log, file.HttpVersion);
             _headers.Clear();
             _headers.AddRange(file.Headers.Select(h => (h.Name, h.Value)));
+            OnPropertyChanged(nameof(Headers));
             Tests.Clear();
             Tests.AddRange(file.Tests);
             IsDataDrivenTestsEnabled = file.IsDataDrivenTestsEnabled;

@@ -325,6 +325,9 @@ namespace API_Inspector
             containerRegistry.RegisterForNavigation<TestExplorer>("TestExplorer");
             containerRegistry.RegisterForNavigation<Settings>("Settings");
             containerRegistry.RegisterForNavigation<MockApiServer>("MockApiServer");
+            containerRegistry.RegisterForNavigation<Headers>("Headers");
+            containerRegistry.RegisterForNavigation<Hmac>("HMAC");
+            containerRegistry.RegisterForNavigation<ImportCurl>("ImportCurl");
             containerRegistry.RegisterForNavigation<LogView>("LogView");
             containerRegistry.RegisterForNavigation<About>("About");
             containerRegistry.RegisterForNavigation<Assertions>("Assertions");

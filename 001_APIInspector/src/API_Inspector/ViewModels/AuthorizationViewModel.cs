@@ -23,7 +23,7 @@ namespace API_Inspector.ViewModels
         {
             _restApiClient = restApiClient ?? throw new ArgumentNullException(nameof(restApiClient));
             _testSuite = testSuite ?? throw new ArgumentNullException(nameof(testSuite));
-            _regionManager = regionManager;
+            _regionManager = regionManager ?? throw new ArgumentNullException(nameof(regionManager));
         }
 
         public IEnumerable<AuthenticationType> AuthenticationTypes => Enum.GetValues<AuthenticationType>();
@@ -36,7 +36,7 @@ namespace API_Inspector.ViewModels
                 if (!SetProperty(ref _selectedAuthenticationType, value))
                     return;
 
-                if (_regionManager != null && _regionManager.Regions.ContainsRegionWithName(AuthOptionsRegionName))
+                if (_regionManager.Regions.ContainsRegionWithName(AuthOptionsRegionName))
                     _regionManager.RequestNavigate(AuthOptionsRegionName, ViewNameFor(value));
                 Apply();
             }

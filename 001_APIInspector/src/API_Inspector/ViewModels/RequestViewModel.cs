@@ -534,7 +534,7 @@ namespace API_Inspector.ViewModels
             return false;
         }
 
-        private void UpsertIdempotencyKeyHeader(string value)
+        internal void UpsertIdempotencyKeyHeader(string value)
         {
             // Works on a copy and replaces the whole header list through SetHeaders. The name is
             // normalised to "Idempotency-Key" and only the first match is replaced.

@@ -1,0 +1,135 @@
+using System.Collections.Specialized;
+using System.Reflection;
+using API_Inspector;
+using API_Inspector.ViewModels;
+using Engine;
+using Prism.Navigation.Regions;
+
+namespace Tests;
+
+public class ViewModelTests
+{
+    private sealed class RecordingRegionManager : IRegionManager, IRegionCollection
+    {
+        public List<(string Region, string View)> Navigations { get; } = new();
+        public IRegionCollection Regions => this;
+        public void RequestNavigate(string regionName, string viewName) => Navigations.Add((regionName, viewName));
+        public IRegion this[string regionName] => throw new KeyNotFoundException(regionName);
+        public bool ContainsRegionWithName(string regionName) => false;
+        public event NotifyCollectionChangedEventHandler? CollectionChanged { add { } remove { } }
+        public IEnumerator<IRegion> GetEnumerator() => Enumerable.Empty<IRegion>().GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    private static TestSuite NewSuite() => new(new TestRunner(), new FileTestRepository());
+
+    [Fact]
+    public void ImportCurl_TurnsTheCommandIntoTheSuiteAndOpensTheRequestView()
+    {
+        var suite = NewSuite();
+        suite.Add(new TestItem());
+        var regions = new RecordingRegionManager();
+        var viewModel = new ImportCurlViewModel(suite, regions)
+        {
+            CurlText = "curl -X PUT \"http://127.0.0.1:9/users/7?expand=roles&q=a%20b\" \\\n" +
+                       "  -H 'Accept: application/json' --header 'X-Name: O'\\''Brien' --data '{\"name\":\"x\"}'"
+        };
+
+        viewModel.CreateTestCommand.Execute(null);
+
+        Assert.Equal(string.Empty, viewModel.ErrorMessage);
+        Assert.Equal("http://127.0.0.1:9/users/7?expand=roles&q=a%20b", suite.RequestUrl);
+        Assert.Equal(HttpAction.PUT, suite.SelectedAction);
+        Assert.Equal(new[] { ("Accept", "application/json"), ("X-Name", "O'Brien") }, suite.Headers);
+        Assert.Equal("{\"name\":\"x\"}", suite.RequestBody);
+        Assert.Equal(new[] { (true, "expand", "roles"), (true, "q", "a b") }, suite.QueryParams);
+        Assert.Empty(suite.Tests);
+        Assert.Equal(("MainRegion", "Request"), regions.Navigations.Single());
+
+        foreach (var refused in new[] { "", "wget http://127.0.0.1/", "curl -X GET", "curl -X FETCH http://127.0.0.1/", "curl 'http://127.0.0.1/" })
+        {
+            viewModel.CurlText = refused;
+            viewModel.CreateTestCommand.Execute(null);
+            Assert.NotEqual(string.Empty, viewModel.ErrorMessage);
+        }
+        Assert.Equal(HttpAction.PUT, suite.SelectedAction);
+        Assert.Single(regions.Navigations);
+    }
+
+    [Fact]
+    public void ImportCurl_ReadsBackWhatCopyAsCurlWrites()
+    {
+        var build = typeof(ShellViewModel).GetMethod("BuildCurlCommand", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var headers = new List<(string Name, string Value)> { ("Content-Type", "text/plain"), ("X-Quote", "it's \"quoted\"") };
+        var body = "line 1\nit's line 2";
+        var curl = (string)build.Invoke(null, new object[] { "http://127.0.0.1:9/a?x=\"1\"", HttpAction.PATCH, headers, body })!;
+
+        Assert.True(CurlCommandParser.TryParse(curl, out var request, out var error), error);
+
+        Assert.Equal("http://127.0.0.1:9/a?x=\"1\"", request.Url);
+        Assert.Equal(HttpAction.PATCH, request.Action);
+        Assert.Equal(headers, request.Headers);
+        Assert.Equal(body, request.Body);
+    }
+
+    [Fact]
+    public void Headers_RowsBecomeTheSuiteHeaders_AndTheIdempotencyKeyIsGenerated()
+    {
+        var suite = NewSuite();
+        suite.SetHeaders(new[] { ("Accept", "text/plain") });
+        var request = new RequestViewModel(suite, new RestApiClient(), new VariableStore(), new StatusBarService()) { HttpActions = new List<string>() };
+        var viewModel = new HeadersViewModel(suite, request);
+
+        viewModel.HeaderItems.Single().Value = "application/json";
+        viewModel.HeaderItems.Add(new HeadersViewModel.HeaderItem { Name = " X-Trace ", Value = "1" });
+        viewModel.HeaderItems.Add(new HeadersViewModel.HeaderItem());
+        Assert.Equal(new[] { ("Accept", "application/json"), ("X-Trace", "1") }, suite.Headers);
+
+        viewModel.GenerateIdempotencyKeyCommand.Execute(null);
+        var key = suite.Headers.Single(h => h.Name == "Idempotency-Key").Value;
+        Assert.True(Guid.TryParse(key, out _));
+        Assert.Contains(viewModel.HeaderItems, h => h.Name == "Idempotency-Key" && h.Value == key);
+
+        viewModel.RemoveHeader(viewModel.HeaderItems.First(h => h.Name == "Accept"));
+        Assert.DoesNotContain(suite.Headers, h => h.Name == "Accept");
+    }
+
+    [Fact]
+    public void Hmac_ComputesTheRfc4231VectorAndReportsABadKey()
+    {
+        var viewModel = new HmacViewModel();
+        viewModel.State.Algorithm = HmacAlgorithm.HmacSha256;
+        viewModel.State.SecretKey = "Jefe";
+        viewModel.State.Message = "what do ya want for nothing?";
+        viewModel.State.OutputFormat = OutputFormat.HexLower;
+        Assert.Equal("5bdcc146bf60754e6a042426089575c75a003f089d2739839dec58b964ec3843", viewModel.Result.Signature);
+
+        viewModel.State.OutputFormat = OutputFormat.Base64;
+        Assert.Equal("W9zBRr9gdU5qBCQmCJV1x1oAPwidJzmDnexYuWTsOEM=", viewModel.Result.Signature);
+
+        viewModel.State.KeyFormat = KeyFormat.Hex;
+        viewModel.State.SecretKey = "4a6566";
+        Assert.True(viewModel.Result.Success);
+        viewModel.State.SecretKey = "Jefe";
+        Assert.False(viewModel.Result.Success);
+        Assert.False(string.IsNullOrEmpty(viewModel.Result.Error));
+    }
+
+    [Fact]
+    public async Task Authorization_BasicAuthReachesTheRequest_AndNoneRemovesIt()
+    {
+        using var server = new LoopbackServer(_ => (200, "text/plain", "ok"));
+        var client = new RestApiClient();
+        var viewModel = new AuthorizationViewModel(client, NewSuite(), new RecordingRegionManager());
+
+        viewModel.SelectedAuthenticationType = AuthenticationType.BasicAuth;
+        viewModel.Username = "ada";
+        viewModel.Password = "s3cret";
+        await client.CallApiForTestAsync(server.Url + "/", null, HttpAction.GET);
+        viewModel.SelectedAuthenticationType = AuthenticationType.None;
+        await client.CallApiForTestAsync(server.Url + "/", null, HttpAction.GET);
+
+        Assert.Equal("Basic " + Convert.ToBase64String("ada:s3cret"u8.ToArray()), server.Requests[0].Headers["Authorization"]);
+        Assert.Null(server.Requests[1].Headers["Authorization"]);
+    }
+}
