@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -7,7 +8,8 @@ using System.Text;
 namespace Tests;
 
 /// <summary>
-/// An HTTP server on 127.0.0.1 that records each request and answers through the handler.
+/// An HTTP server on 127.0.0.1 that records each request and answers through the handler,
+/// gzip-compressed when the request accepts gzip.
 /// </summary>
 public sealed class LoopbackServer : IDisposable
 {
@@ -39,6 +41,13 @@ public sealed class LoopbackServer : IDisposable
                 lock (Requests) Requests.Add(request);
                 var (status, type, text) = handler(request);
                 var bytes = Encoding.UTF8.GetBytes(text);
+                if (request.Headers["Accept-Encoding"]?.Contains("gzip") == true)
+                {
+                    using var packed = new MemoryStream();
+                    using (var gzip = new GZipStream(packed, CompressionLevel.Fastest)) gzip.Write(bytes);
+                    bytes = packed.ToArray();
+                    context.Response.AddHeader("Content-Encoding", "gzip");
+                }
                 context.Response.StatusCode = status;
                 context.Response.ContentType = type;
                 context.Response.ContentLength64 = bytes.Length;

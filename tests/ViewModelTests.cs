@@ -9,7 +9,7 @@ namespace Tests;
 
 public class ViewModelTests
 {
-    private sealed class RecordingRegionManager : IRegionManager, IRegionCollection
+    internal sealed class RecordingRegionManager : IRegionManager, IRegionCollection
     {
         public List<(string Region, string View)> Navigations { get; } = new();
         public IRegionCollection Regions => this;

@@ -36,7 +36,8 @@ public sealed class HarService
 
         // One timestamp is reused for the entry and its page, so both start at the same instant.
         var startedAt = DateTimeOffset.UtcNow;
-        var requestUrl = BuildRequestUrl(testSuite.RequestUrl, testSuite.QueryParams);
+        // The request URL already holds the query that the parameter table writes into it.
+        var requestUrl = testSuite.RequestUrl ?? string.Empty;
         var requestBody = testSuite.RequestBody ?? string.Empty;
         var responseBody = testContext.Body ?? string.Empty;
 
@@ -289,33 +290,6 @@ public sealed class HarService
             headers,
             queryParams,
             importedResponse);
-    }
-
-    private static string BuildRequestUrl(string baseUrl, IReadOnlyList<(bool Status, string Name, string Value)> queryParams)
-    {
-        if (baseUrl is null)
-            baseUrl = string.Empty;
-
-        // Disabled or blank-named parameters are left out; with none remaining the base URL is
-        // returned unchanged.
-        if (queryParams is null || queryParams.Count == 0)
-            return baseUrl;
-
-        var activeParams = queryParams
-            .Where(q => q.Status && !string.IsNullOrWhiteSpace(q.Name))
-            .Select(q => (q.Name, q.Value ?? string.Empty))
-            .ToList();
-
-        if (activeParams.Count == 0)
-            return baseUrl;
-
-        // Appends with "&" when the base URL already has a query, e.g. "/a?x=1" plus y=2 gives
-        // "/a?x=1&y=2".
-        var separator = baseUrl.Contains('?') ? "&" : "?";
-        var queryString = string.Join("&",
-            activeParams.Select(q => Uri.EscapeDataString(q.Name) + "=" + Uri.EscapeDataString(q.Item2)));
-
-        return baseUrl + separator + queryString;
     }
 
     private static List<HarQueryParameter> BuildQueryParameters(string requestUrl, IReadOnlyList<(bool Status, string Name, string Value)> queryParams)

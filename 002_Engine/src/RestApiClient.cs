@@ -76,7 +76,7 @@ namespace Engine
 
         /// <summary>
         /// Returns the response body, indented when it is JSON and formatOutput is set. A call that
-        /// fails returns the error text and leaves LastTestContext null.
+        /// fails is logged, leaves LastTestContext null and throws on to the caller.
         /// </summary>
         public async Task<string> CallApiAsync(string url, string content, HttpAction action = HttpAction.GET, bool formatOutput = true)
         {
@@ -90,7 +90,7 @@ namespace Engine
             {
                 log.Error($"{action} {url} failed", ex);
                 LastTestContext = null;
-                return ex.Message;
+                throw;
             }
         }
 
@@ -203,7 +203,7 @@ namespace Engine
         private HttpClientHandler CreateHandler()
         {
             var proxy = _credentialsStore?.GetValue<ProxySettings>("proxy");
-            var handler = new HttpClientHandler { UseProxy = proxy?.UseProxy == true };
+            var handler = new HttpClientHandler { UseProxy = proxy?.UseProxy == true, AutomaticDecompression = DecompressionMethods.All };
             if (proxy?.UseProxy == true && !proxy.UseSystemProxy && !string.IsNullOrWhiteSpace(proxy.ProxyUrl))
             {
                 var webProxy = new WebProxy(proxy.ProxyUrl);

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Text.RegularExpressions;
 using Engine.OAuth;
 using log4net;
 
@@ -111,6 +112,13 @@ namespace Engine
             OnPropertyChanged(nameof(Headers));
         }
 
+        public void ClearTests()
+        {
+            Tests.Clear();
+            IsDirty = true;
+            OnPropertyChanged(nameof(Tests));
+        }
+
         public void SetQueryParams(IEnumerable<(bool Enabled, string Key, string Value)> queryParams)
         {
             QueryParams.Clear();
@@ -214,18 +222,22 @@ namespace Engine
 
         /// <summary>
         /// Appends the enabled, named parameters to the URL, with "&amp;" when it already has a
-        /// query. Names and values are kept as typed, so {{placeholders}} reach the client intact.
+        /// query. Names and values are percent-encoded, but {{placeholders}} reach the client intact.
         /// </summary>
         public static string BuildUrlWithQueryParams(string baseUrl, IEnumerable<(bool Enabled, string Name, string Value)> queryParams)
         {
             var query = string.Join("&", queryParams
                 .Where(q => q.Enabled && !string.IsNullOrWhiteSpace(q.Name))
-                .Select(q => $"{q.Name}={q.Value}"));
+                .Select(q => $"{EncodeQueryPart(q.Name)}={EncodeQueryPart(q.Value)}"));
             if (query.Length == 0)
                 return baseUrl ?? string.Empty;
 
             return baseUrl + (baseUrl?.Contains('?') == true ? "&" : "?") + query;
         }
+
+        private static string EncodeQueryPart(string text) =>
+            string.Concat(Regex.Split(text ?? string.Empty, @"(\{\{[^{}]*\}\})")
+                .Select((part, index) => index % 2 == 1 ? part : Uri.EscapeDataString(part)));
 
         private void Set<T>(ref T field, T value, string propertyName, bool markDirty = true)
         {

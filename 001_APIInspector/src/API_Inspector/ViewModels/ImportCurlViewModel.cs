@@ -61,7 +61,7 @@ namespace API_Inspector.ViewModels
                 throw new InvalidOperationException("Expected shared TestSuite instance.");
 
             ErrorMessage = string.Empty;
-            suite.Tests.Clear();
+            suite.ClearTests();
             suite.SetHeaders(request.Headers);
             suite.SetQueryParams(request.QueryParams);
             suite.Settings(request.Url, request.Body, request.Action, log, suite.HttpVersion);

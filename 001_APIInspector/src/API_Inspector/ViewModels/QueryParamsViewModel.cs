@@ -98,8 +98,8 @@ namespace API_Inspector.ViewModels
 
 						if (e.PropertyName == nameof(TestSuite.RequestUrl))
 						{
-							// Update preview when URL changes, but don't auto-add params
-							UpdatePreview();
+							// Update preview when URL changes, but don't auto-add params or rewrite the URL
+							UpdatePreview(updateRequest: false);
 						}
 						else if (e.PropertyName == nameof(TestSuite.QueryParams))
 						{
@@ -306,7 +306,7 @@ namespace API_Inspector.ViewModels
 			return url.Substring(0, queryIndex);
 		}
 
-		private void UpdatePreview()
+		private void UpdatePreview(bool updateRequest = true)
 		{
 			var baseUrl = GetBaseUrl(_testSuite.RequestUrl);
 			// The placeholder appears only in the preview; the request URL gets the real, possibly
@@ -315,7 +315,7 @@ namespace API_Inspector.ViewModels
 			PreviewUrl = TestSuite.BuildUrlWithQueryParams(url, ParamItems.Select(p => (p.Enabled, p.Name, p.Value)));
 
 			// Keep the main URL bar in sync with the table (only when not syncing from suite)
-			if (_requestViewModel != null && !_isSyncingFromSuite)
+			if (updateRequest && _requestViewModel != null && !_isSyncingFromSuite)
 			{
 				_isUpdatingRequest = true;
 				try

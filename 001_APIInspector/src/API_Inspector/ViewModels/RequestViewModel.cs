@@ -494,13 +494,16 @@ namespace API_Inspector.ViewModels
                 }
                 else
                 {
-                    Result = await _restApiClient.CallApiAsync(
+                    var result = await _restApiClient.CallApiAsync(
                         RequestUrl,
                         RequestBody,
                         SelectedHttpAction,
                         Properties.Settings.Default.IsPrettyJSON);
 
+                    // The suite's context change shows the raw body, so the formatted result is
+                    // set after it.
                     _testSuite.AddTestContext(_restApiClient.LastTestContext);
+                    Result = result;
 
                     var requestInfo = BuildRequestInfo(_restApiClient.LastTestContext);
                     var message = string.IsNullOrWhiteSpace(idempotencyWarning)

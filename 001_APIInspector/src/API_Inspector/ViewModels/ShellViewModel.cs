@@ -1007,14 +1007,14 @@ namespace API_Inspector.ViewModels
 
             // Tests and headers are cleared before the imported values are set, so nothing from
             // the previous test mixes in.
-            suite.Tests.Clear();
+            suite.ClearTests();
             suite.ClearHeaders();
             suite.SetHeaders(request.Headers);
             suite.SetQueryParams(request.QueryParams);
             // The suite's current HttpVersion is passed back in, so the import keeps the version
             // already chosen.
             suite.Settings(
-                request.Url,
+                TestSuite.BuildUrlWithQueryParams(request.Url, request.QueryParams),
                 request.Body,
                 request.Action,
                 log4net.LogManager.GetLogger(typeof(ShellViewModel)),
