@@ -1,7 +1,14 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Web;
+using System.Security.Cryptography;
+using System.Text;
+using API_Inspector.ViewModels;
+using Engine;
 using Engine.OAuth;
+using log4net;
+using log4net.Appender;
+using log4net.Repository.Hierarchy;
 
 namespace Tests;
 
@@ -121,29 +128,111 @@ public class OAuthTests
         }
     }
 
+    /// <summary>
+    /// The messages that the Engine logs while the action runs: the Log view shows the same.
+    /// </summary>
+    private static async Task<List<string>> CaptureLogAsync(Func<Task> action)
+    {
+        var memory = new MemoryAppender();
+        var repository = (Hierarchy)LogManager.GetRepository(typeof(OAuthService).Assembly);
+        var root = repository.Root;
+        root.AddAppender(memory);
+        root.Level = log4net.Core.Level.Debug;
+        repository.Configured = true;
+        try { await action(); }
+        finally { root.RemoveAppender(memory); }
+        return memory.GetEvents().Select(e => e.RenderedMessage ?? string.Empty).ToList();
+    }
+
     [Fact]
-    public async Task DeviceCodeFlow_PollsUntilTheTokenIsIssued()
+    public async Task DeviceCodeFlow_ShowsTheUserCode_AndPollsUntilTheTokenIsIssued()
     {
         var polls = 0;
         using var server = new LoopbackServer(r =>
         {
             if (!r.Body.Contains("grant_type"))
-                return (200, "application/json", "{\"device_code\":\"d\",\"user_code\":\"U-1\",\"verification_uri\":\"http://127.0.0.1/device\",\"interval\":0}");
+                return (200, "application/json", "{\"device_code\":\"d\",\"user_code\":\"U-1\",\"verification_uri\":\"http://127.0.0.1:9/device\",\"interval\":0}");
             return ++polls < 3
                 ? (400, "application/json", "{\"error\":\"authorization_pending\"}")
                 : (200, "application/json", "{\"access_token\":\"dev-token\"}");
         });
-        DeviceCodeInfo? shown = null;
+        OAuthTokenResult result = null!;
 
-        var result = await new DeviceCodeFlowHandler(new HttpClient()).AuthorizeAsync(
-            new OAuthConfig { TokenUrl = server.Url + "/device", ClientId = "c" },
-            info => { shown = info; return Task.CompletedTask; },
-            TimeSpan.FromSeconds(10));
+        var log = await CaptureLogAsync(async () => result = await new OAuthService(new HttpClient()).AuthorizeAsync(
+            new OAuthConfig { GrantType = OAuthGrantType.DeviceCode, TokenUrl = server.Url + "/device", ClientId = "c" }));
 
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal("dev-token", result.AccessToken);
-        Assert.Equal("U-1", shown!.UserCode);
         Assert.Equal(3, polls);
+        Assert.Contains(log, m => m.Contains("http://127.0.0.1:9/device") && m.Contains("U-1"));
+    }
+
+    [Fact]
+    public async Task PkceFlow_SendsTheChallengeOfTheVerifierThatTheExchangeSends()
+    {
+        using var server = TokenEndpoint();
+        var config = new OAuthConfig
+        {
+            GrantType = OAuthGrantType.AuthorizationCodePKCE,
+            AuthorizationUrl = server.Url + "/authorize",
+            TokenUrl = server.Url + "/token",
+            ClientId = "client",
+            ClientSecret = "secret",
+            RedirectUri = "http://127.0.0.1:9/callback"
+        };
+        OAuthTokenResult result = null!;
+
+        var log = await CaptureLogAsync(async () =>
+            result = await new OAuthService(new HttpClient(), new CodeListener("code-9")).AuthorizeAsync(config));
+
+        Assert.True(result.Success, result.ErrorMessage);
+        var url = new Uri(log.Single(m => m.StartsWith("Authorization URL: "))["Authorization URL: ".Length..]);
+        var query = HttpUtility.ParseQueryString(url.Query);
+        Assert.Equal("S256", query["code_challenge_method"]);
+        var verifier = Form(server)["code_verifier"]!;
+        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        Assert.Equal(challenge, query["code_challenge"]);
+        Assert.Equal("code-9", Form(server)["code"]);
+    }
+
+    [Fact]
+    public async Task OAuthPanel_GetsATokenOnceOAuthIsChosen_AndEnablesRefresh()
+    {
+        using var server = TokenEndpoint();
+        var suite = new TestSuite(new TestRunner(), new FileTestRepository());
+        var client = new RestApiClient();
+        var authorization = new AuthorizationViewModel(client, suite, new ViewModelTests.RecordingRegionManager());
+        var panel = new OAuthPanelViewModel(suite, new OAuthService(new HttpClient(), new CodeListener("code-1")), client);
+        panel.OAuthConfig.GrantType = OAuthGrantType.ClientCredentials;
+        panel.OAuthConfig.AuthorizationUrl = server.Url + "/authorize";
+        panel.OAuthConfig.TokenUrl = server.Url + "/token";
+        panel.OAuthConfig.ClientId = "client";
+        panel.OAuthConfig.ClientSecret = "secret";
+        var refreshChanged = 0;
+        panel.RefreshTokenCommand.CanExecuteChanged += (_, _) => refreshChanged++;
+
+        async Task GetTokenAsync()
+        {
+            panel.GetTokenCommand.Execute(null);
+            for (var i = 0; i < 200 && !panel.HasToken && !panel.HasOAuthError; i++)
+                await Task.Delay(25);
+        }
+
+        await GetTokenAsync();
+        Assert.Equal("OAuth is not enabled", panel.OAuthErrorMessage);
+        authorization.SelectedAuthenticationType = AuthenticationType.OAuth2;
+        await GetTokenAsync();
+        Assert.Equal(string.Empty, panel.OAuthErrorMessage);
+        Assert.Equal("at-1", suite.OAuthConfig!.CurrentAccessToken);
+        Assert.Equal("client_credentials", Form(server)["grant_type"]);
+
+        // Only the authorization-code grants can refresh.
+        panel.ClearTokenCommand.Execute(null);
+        panel.OAuthConfig.GrantType = OAuthGrantType.AuthorizationCode;
+        await GetTokenAsync();
+        Assert.True(panel.RefreshTokenCommand.CanExecute(null));
+        Assert.Equal(3, refreshChanged);
     }
 
     [Fact]

@@ -34,8 +34,9 @@ namespace Engine.OAuth
         /// </summary>
         /// <param name="config">OAuth configuration with authorization and token URLs</param>
         /// <param name="timeout">Maximum time to wait for the redirect</param>
+        /// <param name="codeChallenge">The PKCE S256 challenge, or null without PKCE</param>
         /// <returns>Token result containing access token or error information</returns>
-        public async Task<OAuthTokenResult> AuthorizeAsync(OAuthConfig config, TimeSpan timeout)
+        public async Task<OAuthTokenResult> AuthorizeAsync(OAuthConfig config, TimeSpan timeout, string codeChallenge = null)
         {
             if (config == null)
             {
@@ -47,7 +48,7 @@ namespace Engine.OAuth
                 return OAuthTokenResult.Failure("Authorization URL is not configured");
             }
 
-            var authorizationUrl = _oauthService.BuildAuthorizationUrl(config, null, null);
+            var authorizationUrl = _oauthService.BuildAuthorizationUrl(config, codeChallenge, "S256");
             log.Debug($"Authorization URL: {authorizationUrl}");
 
             // The listener starts before the browser opens, so an immediate redirect is not missed.
@@ -67,7 +68,7 @@ namespace Engine.OAuth
         /// <summary>
         /// A machine without a browser only logs a warning; the user can open the URL by hand.
         /// </summary>
-        private static void OpenBrowser(string url)
+        internal static void OpenBrowser(string url)
         {
             try
             {

@@ -1,7 +1,7 @@
 namespace Engine.OAuth;
 
 /// <summary>
-/// DeviceCode and AuthorizationCodePKCE always return a failure from AuthorizeAsync.
+/// The grant types that OAuthService.AuthorizeAsync runs.
 /// </summary>
 public enum OAuthGrantType
 {

@@ -104,14 +104,9 @@ public class OAuthService : IOAuthService
 
         log.Debug($"PKCE Code Challenge: {codeChallenge}");
 
-        // Build authorization URL
-        var authUrl = BuildAuthorizationUrl(config, codeChallenge, "S256");
-        log.Debug($"Authorization URL: {authUrl}");
-
-        // For now, return error since we don't have browser/listener
-        return OAuthTokenResult.Failure(
-            "Authorization Code + PKCE flow requires browser interaction. " +
-            "Please implement browser launch and redirect listener.");
+        // The handler opens the authorization URL with the challenge and exchanges the code.
+        var handler = new AuthorizationCodeFlowHandler(this, _authorizationCodeListener);
+        return await handler.AuthorizeAsync(config, TimeSpan.FromMinutes(5), codeChallenge);
     }
 
     /// <summary>
@@ -155,9 +150,13 @@ public class OAuthService : IOAuthService
     {
         log.Info("Starting Device Code flow for " + config.ClientId);
 
-        return OAuthTokenResult.Failure(
-            "Device Code flow requires browser/device integration. " +
-            "Please implement device code request and polling logic.");
+        // The user code and the verification address reach the user through the log and the browser.
+        return await new DeviceCodeFlowHandler(_httpClient).AuthorizeAsync(config, info =>
+        {
+            log.Info($"Open {info.VerificationUri} and enter the code {info.UserCode}");
+            AuthorizationCodeFlowHandler.OpenBrowser(info.VerificationUri);
+            return Task.CompletedTask;
+        });
     }
 
     /// <summary>

@@ -36,6 +36,9 @@ namespace API_Inspector.ViewModels
                 if (!SetProperty(ref _selectedAuthenticationType, value))
                     return;
 
+                // Choosing OAuth 2 enables it, which the OAuth panel checks before Get Token.
+                if (_testSuite.OAuthConfig != null)
+                    _testSuite.OAuthConfig.IsEnabled = value == AuthenticationType.OAuth2;
                 if (_regionManager.Regions.ContainsRegionWithName(AuthOptionsRegionName))
                     _regionManager.RequestNavigate(AuthOptionsRegionName, ViewNameFor(value));
                 Apply();

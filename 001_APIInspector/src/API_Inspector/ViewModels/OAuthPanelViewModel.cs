@@ -154,8 +154,8 @@ namespace API_Inspector.ViewModels
 
         public ICommand RefreshTokenCommand
         {
-            // Prism evaluates this predicate only when CanExecuteChanged is raised, which these
-            // handlers never do, so the button state may lag HasToken.
+            // Prism evaluates this predicate when CanExecuteChanged is raised, which every token
+            // change does.
             get => _refreshTokenCommand ?? (_refreshTokenCommand = new Prism.Commands.DelegateCommand(OnRefreshToken, () => CanRefreshToken));
         }
 
@@ -202,6 +202,7 @@ namespace API_Inspector.ViewModels
                     RaisePropertyChanged(nameof(TokenExpirationMessage));
                     RaisePropertyChanged(nameof(TokenPreview));
                     RaisePropertyChanged(nameof(CanRefreshToken));
+                    ((Prism.Commands.DelegateCommand)RefreshTokenCommand).RaiseCanExecuteChanged();
                 }
                 else
                 {
@@ -216,10 +217,6 @@ namespace API_Inspector.ViewModels
             }
         }
 
-        /// <summary>
-        /// Rechecked here because the command's enabled state is not refreshed when the token
-        /// changes.
-        /// </summary>
         private async void OnRefreshToken()
         {
             if (!CanRefreshToken)
@@ -262,6 +259,7 @@ namespace API_Inspector.ViewModels
                     RaisePropertyChanged(nameof(IsTokenValid));
                     RaisePropertyChanged(nameof(IsTokenExpired));
                     RaisePropertyChanged(nameof(TokenExpirationMessage));
+                    ((Prism.Commands.DelegateCommand)RefreshTokenCommand).RaiseCanExecuteChanged();
                 }
                 else
                 {
@@ -296,6 +294,7 @@ namespace API_Inspector.ViewModels
             RaisePropertyChanged(nameof(TokenExpirationMessage));
             RaisePropertyChanged(nameof(TokenPreview));
             RaisePropertyChanged(nameof(CanRefreshToken));
+            ((Prism.Commands.DelegateCommand)RefreshTokenCommand).RaiseCanExecuteChanged();
         }
 
         /// <summary>
