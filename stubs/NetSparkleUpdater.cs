@@ -1,20 +1,25 @@
-// Stand-in for NetSparkleUpdater (not served here): SparkleUpdater reads the appcast at its URL
-// and shows a newer version through the IUIFactory; installing it is left to the user. Only the
-// members the app calls.
+// Stand-in for NetSparkleUpdater (not served here): SparkleUpdater reads the appcast at its URL and
+// shows a newer version through the IUIFactory; on Install it downloads the enclosure, checks its
+// Ed25519 signature, starts the installer and closes the app. Only the members the app calls.
+using System.Diagnostics;
+using System.IO;
 using System.Net.Http;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Input;
 using System.Xml.Linq;
+using log4net;
 using NetSparkleUpdater.Enums;
 using NetSparkleUpdater.Events;
 using NetSparkleUpdater.Interfaces;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
 
 namespace NetSparkleUpdater.Enums
 {
-    public enum SecurityMode { Unsafe, UseIfPossible, Strict, OnlyVerifySoftwareDownloads }
+    public enum SecurityMode { OnlyVerifySoftwareDownloads }
 
-    public enum UpdateAvailableResult { None, InstallUpdate, SkipUpdate, RemindMeLater }
+    public enum UpdateAvailableResult { InstallUpdate, SkipUpdate, RemindMeLater }
 }
 
 namespace NetSparkleUpdater.Events
@@ -38,20 +43,14 @@ namespace NetSparkleUpdater.Interfaces
 {
     public interface ISignatureVerifier
     {
-        SecurityMode SecurityMode { get; }
+        bool VerifySignature(string signature, byte[] data);
     }
 
     public interface IUpdateAvailable
     {
         event UserRespondedToUpdate? UserResponded;
-        UpdateAvailableResult Result { get; }
-        AppCastItem CurrentItem { get; }
         void Show();
         void Close();
-        void BringToFront();
-        void HideReleaseNotes();
-        void HideRemindMeLaterButton();
-        void HideSkipButton();
     }
 
     public interface IDownloadProgress
@@ -82,19 +81,31 @@ namespace NetSparkleUpdater.Interfaces
 namespace NetSparkleUpdater.SignatureVerifiers
 {
     /// <summary>
-    /// Holds the key; with OnlyVerifySoftwareDownloads the appcast itself is not checked, and this
-    /// stand-in downloads no software.
+    /// Checks downloads against the base64 Ed25519 public key; OnlyVerifySoftwareDownloads, the one
+    /// mode the app uses, leaves the appcast itself unchecked. A missing signature fails.
     /// </summary>
     public class Ed25519Checker : ISignatureVerifier
     {
-        public Ed25519Checker(SecurityMode mode, string publicKey, string publicKeyFile)
-        {
-            SecurityMode = mode;
-            PublicKey = publicKey;
-        }
+        private readonly string _publicKey;
 
-        public SecurityMode SecurityMode { get; }
-        public string PublicKey { get; }
+        public Ed25519Checker(SecurityMode mode, string publicKey, string publicKeyFile) => _publicKey = publicKey;
+
+        public bool VerifySignature(string signature, byte[] data)
+        {
+            if (string.IsNullOrWhiteSpace(signature))
+                return false;
+            try
+            {
+                var verifier = new Ed25519Signer();
+                verifier.Init(false, new Ed25519PublicKeyParameters(Convert.FromBase64String(_publicKey)));
+                verifier.BlockUpdate(data, 0, data.Length);
+                return verifier.VerifySignature(Convert.FromBase64String(signature));
+            }
+            catch (Exception ex) when (ex is FormatException or ArgumentException)
+            {
+                return false;
+            }
+        }
     }
 }
 
@@ -102,14 +113,16 @@ namespace NetSparkleUpdater
 {
     public class AppCastItem
     {
-        public string Title { get; set; } = string.Empty;
         public string Version { get; set; } = string.Empty;
         public string DownloadLink { get; set; } = string.Empty;
+        public string DownloadSignature { get; set; } = string.Empty;
     }
 
     public class SparkleUpdater
     {
+        private static readonly ILog log = LogManager.GetLogger(typeof(SparkleUpdater));
         private static readonly XNamespace SparkleNs = "http://www.andymatuschak.org/xml-namespaces/sparkle";
+        private static readonly TimeSpan CheckInterval = TimeSpan.FromDays(1);
         private readonly string _appCastUrl;
         private readonly ISignatureVerifier _signatureVerifier;
         private System.Threading.Timer? _timer;
@@ -122,7 +135,6 @@ namespace NetSparkleUpdater
 
         public IUIFactory? UIFactory { get; set; }
         public bool RelaunchAfterUpdate { get; set; }
-        public TimeSpan CheckInterval { get; set; } = TimeSpan.FromDays(1);
 
         /// <summary>
         /// Checks now and tells the user the outcome, including "up to date" and errors.
@@ -130,8 +142,8 @@ namespace NetSparkleUpdater
         public Task CheckForUpdatesAtUserRequest(bool ignoreSkippedVersions = false) => CheckAsync(isUserRequest: true);
 
         /// <summary>
-        /// Checks once per CheckInterval (the first time at once when doInitialCheck is set); only a
-        /// newer version is shown.
+        /// Checks once a day (the first time at once when doInitialCheck is set); only a newer
+        /// version is shown.
         /// </summary>
         public void StartLoop(bool doInitialCheck)
         {
@@ -153,10 +165,10 @@ namespace NetSparkleUpdater
                     .Select(item => new { item, enclosure = item.Element("enclosure") })
                     .Select(x => new AppCastItem
                     {
-                        Title = (string?)x.item.Element("title") ?? string.Empty,
                         Version = (string?)x.enclosure?.Attribute(SparkleNs + "version")
                                   ?? (string?)x.item.Element(SparkleNs + "version") ?? string.Empty,
-                        DownloadLink = (string?)x.enclosure?.Attribute("url") ?? string.Empty
+                        DownloadLink = (string?)x.enclosure?.Attribute("url") ?? string.Empty,
+                        DownloadSignature = (string?)x.enclosure?.Attribute(SparkleNs + "edSignature") ?? string.Empty
                     })
                     .Where(u => System.Version.TryParse(u.Version, out var v) && v > current)
                     .OrderByDescending(u => System.Version.Parse(u.Version))
@@ -169,10 +181,54 @@ namespace NetSparkleUpdater
                 return;
             }
 
-            if (updates.Count > 0)
-                UIFactory?.CreateUpdateAvailableWindow(updates, _signatureVerifier, current.ToString(), _appCastUrl, !isUserRequest).Show();
+            if (updates.Count > 0 && UIFactory != null)
+            {
+                var window = UIFactory.CreateUpdateAvailableWindow(updates, _signatureVerifier, current.ToString(), _appCastUrl, !isUserRequest);
+                // Skip and Later only close the window, which it does itself.
+                window.UserResponded += async (_, e) =>
+                {
+                    if (e.Result == UpdateAvailableResult.InstallUpdate)
+                        await InstallAsync(e.UpdateItem);
+                };
+                window.Show();
+            }
             else if (isUserRequest)
                 UIFactory?.ShowVersionIsUpToDate();
+        }
+
+        /// <summary>
+        /// Downloads the installer to the temporary folder and starts it only when its signature
+        /// holds; then the app closes so the installer can replace it.
+        /// </summary>
+        private async Task InstallAsync(AppCastItem item)
+        {
+            byte[] installer;
+            try
+            {
+                using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+                installer = await client.GetByteArrayAsync(item.DownloadLink);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException)
+            {
+                log.Error($"Could not download the update {item.DownloadLink}", ex);
+                UIFactory?.ShowDownloadErrorMessage("Could not download the update", ex.Message);
+                return;
+            }
+
+            if (!_signatureVerifier.VerifySignature(item.DownloadSignature, installer))
+            {
+                log.Error($"The signature of {item.DownloadLink} is missing or wrong; the update is not installed.");
+                UIFactory?.ShowDownloadErrorMessage("The update is not installed", "Its signature is missing or wrong.");
+                return;
+            }
+
+            var path = Path.Combine(Path.GetTempPath(), Path.GetFileName(new Uri(item.DownloadLink).LocalPath));
+            await File.WriteAllBytesAsync(path, installer);
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            log.Info($"Starting the installer {path}");
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            UIFactory?.Shutdown();
         }
     }
 }
@@ -201,7 +257,7 @@ namespace NetSparkleUpdater.UI.WPF
         public bool CanShowToastMessages() => false;
         public void ShowToast(Action clickHandler) { }
         public void ShowDownloadErrorMessage(string description, string message) => Show($"{description}: {message}");
-        public void Shutdown() { }
+        public void Shutdown() => Application.Current?.Shutdown();
 
         private static void Show(string message) => MessageBox.Show(message, "Updates");
     }

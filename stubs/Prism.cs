@@ -110,7 +110,7 @@ namespace Prism.Ioc
         private readonly Dictionary<Type, Func<object>> _factories = new();
         internal Dictionary<string, Type> Views { get; } = new();
 
-        public void RegisterInstance(Type type, object instance) => _factories[type] = () => instance;
+        internal void RegisterInstance(Type type, object instance) => _factories[type] = () => instance;
 
         public IContainerRegistry RegisterSingleton<T>(Func<IContainerProvider, T> factory)
         {
@@ -244,8 +244,9 @@ namespace Prism.Navigation.Regions
 
         public void RequestNavigate(string viewName)
         {
+            // As in Prism, a name with no registered view fails the navigation without throwing.
             if (!_container.Views.TryGetValue(viewName, out var viewType))
-                throw new InvalidOperationException($"No view is registered for navigation as '{viewName}'.");
+                return;
 
             var view = _views.FirstOrDefault(v => v.GetType() == viewType) ?? _container.Resolve(viewType);
             Add(view);

@@ -9,11 +9,20 @@ namespace Engine;
 public sealed class CredentialsStore : ICredentialsStore
 {
     private static readonly JsonSerializerOptions WriteOptions = new() { WriteIndented = true };
-    private readonly string _path;
+    private readonly Func<string> _path;
     private readonly Dictionary<string, object> _values;
     private readonly ICredentialsValidator _validator = new CredentialsValidator();
 
     public CredentialsStore(string path, IReadOnlyDictionary<string, object> data)
+        : this(() => path, data)
+    {
+        ArgumentNullException.ThrowIfNull(path);
+    }
+
+    /// <summary>
+    /// The path is asked for on every Save, so the store can follow a folder that changes.
+    /// </summary>
+    public CredentialsStore(Func<string> path, IReadOnlyDictionary<string, object> data)
     {
         _path = path ?? throw new ArgumentNullException(nameof(path));
         _values = data is null ? new() : new Dictionary<string, object>(data);
@@ -55,9 +64,10 @@ public sealed class CredentialsStore : ICredentialsStore
 
     public void Save()
     {
-        var folder = Path.GetDirectoryName(_path);
+        var path = _path();
+        var folder = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(folder))
             Directory.CreateDirectory(folder);
-        File.WriteAllText(_path, JsonSerializer.Serialize(_values, WriteOptions));
+        File.WriteAllText(path, JsonSerializer.Serialize(_values, WriteOptions));
     }
 }

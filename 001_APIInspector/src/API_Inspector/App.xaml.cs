@@ -259,14 +259,16 @@ namespace API_Inspector
             containerRegistry.RegisterSingleton<ICredentialsStore>(c =>
             {
                 // When loading credentials fails, an empty store is created in WorkFolder and
-                // saved immediately so a file exists for later edits.
+                // saved immediately so a file exists for later edits. The store saves to the
+                // WorkFolder of the moment, so after Open Folder it writes the chosen folder's file.
+                Func<string> path = () => Path.Combine(API_Inspector.Properties.Settings.Default.WorkFolder, CredentialsLoader.FileName);
                 var creds = c.Resolve<ICredentialsLoader>().Load();
                 if (creds.Success)
                 {
-                    return new CredentialsStore(creds.FilePath, creds.Data);
+                    return new CredentialsStore(path, creds.Data);
                 }
 
-                var store = new CredentialsStore(Path.Combine(API_Inspector.Properties.Settings.Default.WorkFolder, "credentials.json"), new Dictionary<string, object>());
+                var store = new CredentialsStore(path, new Dictionary<string, object>());
                 store.Save();
 
                 return store;
