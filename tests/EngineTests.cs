@@ -19,10 +19,11 @@ public class EngineTests
         var code = new PocoGeneratorService().GeneratePoco("{\"id\":1,\"user\":{\"name\":\"Ada\"},\"tags\":[\"a\"]}",
             new PocoGenerationOptions { RootClassName = "Root", PocoNamespace = "Generated" });
 
-        Assert.Contains("class Root", code);
-        Assert.Contains("Id", code);
-        Assert.Contains("Name", code);
-        Assert.Contains("Tags", code);
+        Assert.Contains("public int Id { get; set; }", code);
+        Assert.Contains("public RootUser User { get; set; }", code);
+        Assert.Contains("public List<string> Tags { get; set; }", code);
+        Assert.Contains("public class RootUser", code);
+        Assert.Contains("public string Name { get; set; }", code);
         Assert.Throws<ArgumentException>(() => new PocoGeneratorService().GeneratePoco(" ", new PocoGenerationOptions()));
     }
 

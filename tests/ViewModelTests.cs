@@ -132,4 +132,82 @@ public class ViewModelTests
         Assert.Equal("Basic " + Convert.ToBase64String("ada:s3cret"u8.ToArray()), server.Requests[0].Headers["Authorization"]);
         Assert.Null(server.Requests[1].Headers["Authorization"]);
     }
+
+    [Fact]
+    public async Task Variables_AnEditedVariableReachesTheRequestSent()
+    {
+        using var server = new LoopbackServer(_ => (200, "text/plain", "ok"));
+        var app = new AppServices();
+        var variables = new VariablesViewModel(app.Variables, null!);
+
+        var row = variables.VariableItems.Last();
+        row.Name = "userId";
+        row.Value = "41";
+        row.Value = "42";
+        app.Request.RequestUrl = server.Url + "/users/{{userId}}";
+
+        Assert.Null(await app.SendAsync());
+        Assert.Equal("/users/42", server.Requests.Single().PathAndQuery);
+    }
+
+    [Fact]
+    public async Task Assertions_QuickTestsFromAResponse_PassAgainstIt()
+    {
+        using var server = new LoopbackServer(_ => (200, "application/json; charset=utf-8",
+            "[{\"id\":1,\"tags\":[\"a\"],\"owner\":{\"name\":\"Ada\"}}]"));
+        var app = new AppServices();
+        var assertions = new AssertionsViewModel(app.Suite, null!);
+        app.Request.RequestUrl = server.Url + "/items";
+        Assert.Null(await app.SendAsync());
+
+        assertions.GenerateQuickTestsCommand.Execute(null);
+        await app.Suite.RunAllAsync();
+
+        Assert.Equal(new[] { "$", "$[0].id", "$[0].tags", "$[0].tags", "$[0].owner", "$[0].owner.name" },
+            app.Suite.Tests.Where(t => t.Type == Engine.TestType.JsonPath).Select(t => t.Option));
+        Assert.Contains(app.Suite.Tests, t => t.Type == Engine.TestType.ContentType && t.Value == "application/json");
+        Assert.All(app.Suite.Tests, t => Assert.Equal(TestItem.TestResult.Passed, t.Result));
+        Assert.Equal(assertions.Tests.Count, app.Suite.Tests.Count);
+    }
+
+    [Fact]
+    public async Task TestExplorer_RunsTheApiFilesOfTheFolderTree()
+    {
+        using var server = new LoopbackServer(r => (r.Method == "POST" ? 201 : 200, "application/json", "{\"state\":\"ok\"}"));
+        var folder = Path.Combine(Path.GetTempPath(), "explorer-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(folder, "sub"));
+        File.WriteAllText(Path.Combine(folder, "get.api"), $$"""
+            { "RequestUrl": "{{server.Url}}/a", "Tests": [ { "Type": "StatusCode", "Operator": "Equals", "Value": "200" },
+              { "Type": "JsonPath", "Option": "$.state", "Operator": "Equals", "Value": "ok" } ] }
+            """);
+        File.WriteAllText(Path.Combine(folder, "sub", "post.api"), $$"""
+            { "RequestUrl": "{{server.Url}}/b", "SelectedAction": "POST",
+              "Tests": [ { "Type": "StatusCode", "Operator": "Equals", "Value": "200" } ] }
+            """);
+        var app = new AppServices();
+        var workingDirectory = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(folder);
+        try
+        {
+            var explorer = new TestExplorerViewModel(new TestRunner(app.Variables), new FileTestRepository(), app.Credentials,
+                app.Variables, app.Suite, null!);
+            // The start-up scan runs first, as in the app, where both share the UI thread.
+            static IEnumerable<TestExplorerItem> Files(IEnumerable<TestExplorerItem> items) =>
+                items.SelectMany(i => i.IsFolder ? Files(i.Children) : new[] { i });
+            for (var i = 0; i < 200 && Files(explorer.TestExplorer).Count(f => !string.IsNullOrEmpty(f.HttpAction)) < 2; i++)
+                await Task.Delay(25);
+            explorer.RunAllTestsCommand.Execute(null);
+            for (var i = 0; i < 200 && explorer.TotalTests < 3; i++)
+                await Task.Delay(25);
+
+            Assert.Equal(3, explorer.TotalTests);
+            Assert.Equal(2, explorer.PassedTests);
+            Assert.Equal(1, explorer.FailedTests);
+            Assert.Contains(server.Requests, r => r.Method == "POST" && r.PathAndQuery == "/b");
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(workingDirectory);
+        }
+    }
 }

@@ -250,12 +250,20 @@ namespace Engine
 
         /// <summary>
         /// Parsing uses the current culture, so decimal separators in responses and Values must
-        /// match it.
+        /// match it. A JSON array compares by its number of items, as the quick tests' count
+        /// checks expect.
         /// </summary>
         private bool CompareNumbers(object? actual, string expected,
             Func<double, double, bool> cmp)
         {
-            return double.TryParse(actual?.ToString(), out var a) &&
+            var text = actual?.ToString();
+            if (text?.StartsWith('[') == true)
+            {
+                using var array = JsonDocument.Parse(text);
+                text = array.RootElement.GetArrayLength().ToString();
+            }
+
+            return double.TryParse(text, out var a) &&
                    double.TryParse(expected, out var b) &&
                    cmp(a, b);
         }
