@@ -31,21 +31,23 @@ public class OAuthTests
     private static System.Collections.Specialized.NameValueCollection Form(LoopbackServer server, int index = 0) =>
         HttpUtility.ParseQueryString(server.Requests[index].Body);
 
+    private static OAuthConfig CodeConfig(LoopbackServer server, OAuthGrantType grantType) => new()
+    {
+        GrantType = grantType,
+        AuthorizationUrl = server.Url + "/authorize",
+        TokenUrl = server.Url + "/token",
+        ClientId = "client",
+        ClientSecret = "secret",
+        RedirectUri = "http://127.0.0.1:9/callback"
+    };
+
     [Fact]
     public async Task AuthorizationCodeFlow_ExchangesTheRedirectedCodeForAToken()
     {
         using var server = TokenEndpoint();
         var listener = new CodeListener("code-7");
-        var config = new OAuthConfig
-        {
-            GrantType = OAuthGrantType.AuthorizationCode,
-            AuthorizationUrl = server.Url + "/authorize",
-            TokenUrl = server.Url + "/token",
-            ClientId = "client",
-            ClientSecret = "secret",
-            RedirectUri = "http://127.0.0.1:9/callback",
-            ExtraParameters = "{\"audience\":\"api\"}"
-        };
+        var config = CodeConfig(server, OAuthGrantType.AuthorizationCode);
+        config.ExtraParameters = "{\"audience\":\"api\"}";
 
         var result = await new OAuthService(new HttpClient(), listener).AuthorizeAsync(config);
 
@@ -171,15 +173,7 @@ public class OAuthTests
     public async Task PkceFlow_SendsTheChallengeOfTheVerifierThatTheExchangeSends()
     {
         using var server = TokenEndpoint();
-        var config = new OAuthConfig
-        {
-            GrantType = OAuthGrantType.AuthorizationCodePKCE,
-            AuthorizationUrl = server.Url + "/authorize",
-            TokenUrl = server.Url + "/token",
-            ClientId = "client",
-            ClientSecret = "secret",
-            RedirectUri = "http://127.0.0.1:9/callback"
-        };
+        var config = CodeConfig(server, OAuthGrantType.AuthorizationCodePKCE);
         OAuthTokenResult result = null!;
 
         var log = await CaptureLogAsync(async () =>
@@ -203,12 +197,8 @@ public class OAuthTests
         var suite = new TestSuite(new TestRunner(), new FileTestRepository());
         var client = new RestApiClient();
         var authorization = new AuthorizationViewModel(client, suite, new ViewModelTests.RecordingRegionManager());
+        suite.OAuthConfig = CodeConfig(server, OAuthGrantType.ClientCredentials);
         var panel = new OAuthPanelViewModel(suite, new OAuthService(new HttpClient(), new CodeListener("code-1")), client);
-        panel.OAuthConfig.GrantType = OAuthGrantType.ClientCredentials;
-        panel.OAuthConfig.AuthorizationUrl = server.Url + "/authorize";
-        panel.OAuthConfig.TokenUrl = server.Url + "/token";
-        panel.OAuthConfig.ClientId = "client";
-        panel.OAuthConfig.ClientSecret = "secret";
         var refreshChanged = 0;
         panel.RefreshTokenCommand.CanExecuteChanged += (_, _) => refreshChanged++;
 
