@@ -48,6 +48,7 @@ public class EngineTests
         Assert.Equal(passed, Run(TestType.JsonPath, "$[0].id", ComparisonOperator.Equals, "9", "[{\"id\":9}]"));
         Assert.Equal(failed, Run(TestType.JsonPath, "$.name", ComparisonOperator.Equals, "Ada", "not json"));
         Assert.Equal(failed, Run(TestType.JsonPath, "$.name", ComparisonOperator.LengthEquals, "x", body));
+        Assert.Equal(passed, Run(TestType.JsonPath, "$.ok", ComparisonOperator.Equals, "true", "{\"ok\":true}"));
     }
 
     [Fact]

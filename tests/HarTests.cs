@@ -12,7 +12,7 @@ public class HarTests
         var suite = new TestSuite(new TestRunner(), new FileTestRepository());
         suite.Settings(server.Url + "/orders", "{\"n\":1}", HttpAction.POST, log4net.LogManager.GetLogger("har"));
         suite.SetHeaders(new[] { ("Content-Type", "application/json"), ("X-Trace", "t1") });
-        suite.SetQueryParams(new[] { (true, "page", "2") });
+        suite.SetQueryParams(new[] { (true, "page", "2"), (true, "q", "a+b 50%") });
         var client = new RestApiClient();
         client.SetHeaders(suite.Headers);
         suite.AddTestContext(await client.CallApiForTestAsync(server.Url + "/orders?page=2",
@@ -26,7 +26,7 @@ public class HarTests
         Assert.Equal(HttpAction.POST, imported.Action);
         Assert.Equal(server.Url + "/orders", imported.Url);
         Assert.Contains(("X-Trace", "t1"), imported.Headers);
-        Assert.Equal((true, "page", "2"), imported.QueryParams.Single());
+        Assert.Equal(suite.QueryParams, imported.QueryParams);
         Assert.Equal("{\"n\":1}", imported.Body);
         Assert.Equal(201, imported.Response.StatusCode);
         Assert.Equal("{\"id\":3}", imported.Response.Body);

@@ -106,6 +106,11 @@ public class OAuthTests
         Assert.Equal("read write", Form(server, 0)["scope"]);
         Assert.Equal("refresh_token", Form(server, 1)["grant_type"]);
         Assert.Equal("rt-1", Form(server, 1)["refresh_token"]);
+
+        // An expires_in given as text falls back to one hour.
+        using var textExpiry = TokenEndpoint("{\"access_token\":\"a\",\"expires_in\":\"60\"}");
+        config.TokenUrl = textExpiry.Url + "/token";
+        Assert.True((await service.AuthorizeAsync(config)).Success);
     }
 
     [Fact]
@@ -152,7 +157,7 @@ public class OAuthTests
         var polls = 0;
         using var server = new LoopbackServer(r =>
         {
-            if (!r.Body.Contains("grant_type"))
+            if (r.PathAndQuery == "/device")
                 return (200, "application/json", "{\"device_code\":\"d\",\"user_code\":\"U-1\",\"verification_uri\":\"http://127.0.0.1:9/device\",\"interval\":0}");
             return ++polls < 3
                 ? (400, "application/json", "{\"error\":\"authorization_pending\"}")
@@ -161,7 +166,7 @@ public class OAuthTests
         OAuthTokenResult result = null!;
 
         var log = await CaptureLogAsync(async () => result = await new OAuthService(new HttpClient()).AuthorizeAsync(
-            new OAuthConfig { GrantType = OAuthGrantType.DeviceCode, TokenUrl = server.Url + "/device", ClientId = "c" }));
+            new OAuthConfig { GrantType = OAuthGrantType.DeviceCode, AuthorizationUrl = server.Url + "/device", TokenUrl = server.Url + "/token", ClientId = "c" }));
 
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal("dev-token", result.AccessToken);

@@ -292,6 +292,10 @@ public sealed class HarService
             importedResponse);
     }
 
+    /// <summary>
+    /// Names and values are written percent-encoded, as in the URL, so the import's decoding gives
+    /// back the same text.
+    /// </summary>
     private static List<HarQueryParameter> BuildQueryParameters(string requestUrl, IReadOnlyList<(bool Status, string Name, string Value)> queryParams)
     {
         var result = new List<HarQueryParameter>();
@@ -302,8 +306,8 @@ public sealed class HarService
                 .Where(q => q.Status && !string.IsNullOrWhiteSpace(q.Name))
                 .Select(q => new HarQueryParameter
                 {
-                    Name = q.Name,
-                    Value = q.Value ?? string.Empty
+                    Name = Uri.EscapeDataString(q.Name),
+                    Value = Uri.EscapeDataString(q.Value ?? string.Empty)
                 }));
         }
 
@@ -311,7 +315,7 @@ public sealed class HarService
             return result;
 
         return ParseQueryFromUrl(requestUrl)
-            .Select(q => new HarQueryParameter { Name = q.Name, Value = q.Value })
+            .Select(q => new HarQueryParameter { Name = Uri.EscapeDataString(q.Name), Value = Uri.EscapeDataString(q.Value) })
             .ToList();
     }
 

@@ -383,26 +383,31 @@ namespace Engine
             List<string> segments,
             int index = 0)
         {
-            // End of path: return the resolved value as a string
+            // End of path: return the resolved value as a string; a boolean as its JSON literal
             if (index >= segments.Count)
-                return element.ToString();
+                return element.ValueKind is JsonValueKind.True or JsonValueKind.False ? element.GetRawText() : element.ToString();
 
             string seg = segments[index];
             log.Info($"[JsonPath] Segment='{seg}' Index={index}");
 
-            // Handle segments that start with [index] at the beginning (like "[0].name")
-            if (Regex.IsMatch(seg, @"^\[\d+\]$"))
+            // Handle segments that are only indices at the beginning (like "[0].name" or "[0][1]")
+            if (Regex.IsMatch(seg, @"^(\[\d+\])+$"))
             {
-                if (element.ValueKind != JsonValueKind.Array)
-                    return null;
+                foreach (Match im in Regex.Matches(seg, @"\d+"))
+                {
+                    if (element.ValueKind != JsonValueKind.Array)
+                        return null;
 
-                // Indices are non-negative because the pattern allows only digits; an oversized
-                // number makes int.Parse throw, which fails the path.
-                int arrayIndex = int.Parse(Regex.Match(seg, @"\d+").Value);
-                if (arrayIndex >= element.GetArrayLength())
-                    return null;
+                    // Indices are non-negative because the pattern allows only digits; an oversized
+                    // number makes int.Parse throw, which fails the path.
+                    int arrayIndex = int.Parse(im.Value);
+                    if (arrayIndex >= element.GetArrayLength())
+                        return null;
 
-                return ResolvePath(element[arrayIndex], segments, index + 1);
+                    element = element[arrayIndex];
+                }
+
+                return ResolvePath(element, segments, index + 1);
             }
 
             // Handle array segments like "items[0]" or "matrix[0][1]"

@@ -88,7 +88,7 @@ namespace Engine.OAuth
         }
 
         /// <summary>
-        /// Requests a device code from the token endpoint.
+        /// Requests a device code from the device authorization endpoint, the AuthorizationUrl.
         /// </summary>
         private async Task<DeviceCodeInfo> RequestDeviceCodeAsync(OAuthConfig config)
         {
@@ -105,7 +105,7 @@ namespace Engine.OAuth
                 }
 
                 var content = new FormUrlEncodedContent(parameters);
-                var response = await _httpClient.PostAsync(config.TokenUrl, content);
+                var response = await _httpClient.PostAsync(config.AuthorizationUrl, content);
 
                 if (!response.IsSuccessStatusCode)
                 {
@@ -139,12 +139,12 @@ namespace Engine.OAuth
                     var userCode = root.TryGetProperty("user_code", out var uc) ? uc.GetString() : null;
                     var verificationUri = root.TryGetProperty("verification_uri", out var vu) ? vu.GetString() : null;
                     var expiresIn = 1800; // 30 minutes default
-                    if (root.TryGetProperty("expires_in", out var ei) && ei.TryGetInt32(out var expIn))
+                    if (root.TryGetProperty("expires_in", out var ei) && ei.ValueKind == JsonValueKind.Number && ei.TryGetInt32(out var expIn))
                     {
                         expiresIn = expIn;
                     }
                     var interval = 5; // 5 seconds default
-                    if (root.TryGetProperty("interval", out var iv) && iv.TryGetInt32(out var int_val))
+                    if (root.TryGetProperty("interval", out var iv) && iv.ValueKind == JsonValueKind.Number && iv.TryGetInt32(out var int_val))
                     {
                         interval = int_val;
                     }
@@ -228,8 +228,9 @@ namespace Engine.OAuth
                                     interval = interval.Add(TimeSpan.FromSeconds(5));
                                     continue;
                                 }
-                                else if (errorStr == "access_denied" || errorStr == "expired_token")
+                                else
                                 {
+                                    // access_denied, expired_token or any other error ends the flow.
                                     return OAuthTokenResult.Failure($"Device code flow failed: {errorStr}");
                                 }
                             }
@@ -280,7 +281,7 @@ namespace Engine.OAuth
                     }
 
                     var expiresIn = 3600;
-                    if (root.TryGetProperty("expires_in", out var ei) && ei.TryGetInt32(out var expIn))
+                    if (root.TryGetProperty("expires_in", out var ei) && ei.ValueKind == JsonValueKind.Number && ei.TryGetInt32(out var expIn))
                     {
                         expiresIn = expIn;
                     }

@@ -86,6 +86,8 @@ public class OAuthService : IOAuthService
     private async Task<OAuthTokenResult> AuthorizeAuthorizationCodeAsync(OAuthConfig config)
     {
         log.Info("Starting Authorization Code flow for " + config.ClientId);
+        // A verifier left by a PKCE run that failed before its exchange must not be sent here.
+        _currentCodeVerifier = null;
 
         var handler = new AuthorizationCodeFlowHandler(this, _authorizationCodeListener);
         // The handler calls back into ExchangeAuthorizationCodeAsync; the listener waits at most
@@ -300,7 +302,7 @@ public class OAuthService : IOAuthService
             // With no integer expires_in, the token is treated as valid for 3600 seconds, e.g.
             // ExpiresAt = now + 1h.
             var expiresIn = 3600; // Default 1 hour
-            if (root.TryGetProperty("expires_in", out var expElement) && expElement.TryGetInt32(out var expValue))
+            if (root.TryGetProperty("expires_in", out var expElement) && expElement.ValueKind == JsonValueKind.Number && expElement.TryGetInt32(out var expValue))
                 expiresIn = expValue;
 
             var refreshToken = root.TryGetProperty("refresh_token", out var rtElement)
