@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Engine;
 using Engine.OAuth;
@@ -25,6 +26,15 @@ public class EngineTests
         Assert.Contains("public class RootUser", code);
         Assert.Contains("public string Name { get; set; }", code);
         Assert.Throws<ArgumentException>(() => new PocoGeneratorService().GeneratePoco(" ", new PocoGenerationOptions()));
+
+        code = new PocoGeneratorService().GeneratePoco(
+            "{\"user\":{\"address\":{\"city\":\"x\"}},\"userAddress\":{\"zip\":\"z\"},\"owner\":{\"first_name\":\"Ada\",\"id\":7},\"note\":null,\"items\":[{\"a\":1},null]}",
+            new PocoGenerationOptions { RootClassName = "Root", PocoNamespace = "Generated" });
+        Assert.Contains("public RootUserAddress2 UserAddress { get; set; }", code);
+        Assert.Contains("public RootOwner Owner { get; set; }", code);
+        Assert.Contains("public string FirstName { get; set; }", code);
+        Assert.Contains("public object? Note { get; set; }", code);
+        Assert.Contains("public int A { get; set; }", code);
     }
 
     [Fact]
@@ -81,6 +91,11 @@ public class EngineTests
         Assert.Equal("runtime", value);
         Assert.True(store.TryResolve("timestamp", out value));
         Assert.True(long.Parse(value!) > 1_700_000_000_000);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+        try { store.TryResolve("date_rfc1123", out value); }
+        finally { CultureInfo.CurrentCulture = culture; }
+        Assert.True(DateTime.TryParseExact(value, "r", CultureInfo.InvariantCulture, DateTimeStyles.None, out _), value);
 
         store.ClearRuntime();
         store.TryResolve("id", out value);

@@ -1,6 +1,7 @@
 namespace Engine;
 
 using System.Collections.Concurrent;
+using System.Globalization;
 
 /// <summary>
 /// Provides thread-safe storage for runtime and persistent collection variables used during API request execution.
@@ -61,13 +62,13 @@ public class VariableStore : IVariableStore
             switch (lowerName)
             {
                 case "date":
-                    return DateTime.Now.ToString("yyyy-MM-dd");
+                    return DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 case "date_iso8601":
-                    return DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz");
+                    return DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz", CultureInfo.InvariantCulture);
                 case "date_rfc1123":
                     // The literal GMT suffix is only correct because UtcNow is used; switching to
-                    // local time would mislabel the zone.
-                    return DateTime.UtcNow.ToString("ddd, dd MMM yyyy HH:mm:ss \\G\\M\\T");
+                    // local time would mislabel the zone. English names, whatever the culture.
+                    return DateTime.UtcNow.ToString("ddd, dd MMM yyyy HH:mm:ss \\G\\M\\T", CultureInfo.InvariantCulture);
                 // Epoch date times
                 case "timestamp":
                     // The cast keeps the local offset, so this is still true Unix milliseconds,

@@ -126,7 +126,8 @@ internal class CodeWriter
         {
             var prop = props[i];
 
-            var nullable = prop.IsNullable
+            // Matches WriteProperty, which leaves the suffix off in records.
+            var nullable = prop.IsNullable && !this._options.UseRecords
                 ? "?"
                 : "";
 

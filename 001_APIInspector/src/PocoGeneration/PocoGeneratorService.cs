@@ -36,6 +36,8 @@ public class PocoGeneratorService : IPocoGeneratorService
 
         var (classes, enums) =
             builder.Build(document.RootElement, options.RootClassName);
+        // The models hold only strings, so the document can go before the source is written.
+        document.Dispose();
 
         var writer = new CodeWriter(options);
 

@@ -58,9 +58,8 @@ internal class PocoModelBuilder
 
     private void ProcessObject(JsonElement element, string className)
     {
-        // A clash gets a numeric suffix, for example "RootItem" then "RootItem2". InferType has
-        // already returned the name without the suffix, so the parent's property type can point at
-        // a different class.
+        // A clash gets a numeric suffix, for example "RootItem" then "RootItem2". InferType resolved
+        // the same name just before, so the parent's property type points at this class.
         className = ResolveClassNameConflict(className);
 
         var classModel = new PocoClassModel
@@ -115,7 +114,7 @@ internal class PocoModelBuilder
         var first = elements[0];
 
         // Arrays of primitives or nested arrays produce no class, and only the first element
-        // decides. Non-object items after the first object would make MergeArrayObjects throw.
+        // decides. Non-object items after the first object are skipped by MergeArrayObjects.
         if (first.ValueKind != JsonValueKind.Object)
             return;
 
@@ -135,6 +134,9 @@ internal class PocoModelBuilder
 
         foreach (var el in elements)
         {
+            if (el.ValueKind != JsonValueKind.Object)
+                continue;
+
             foreach (var prop in el.EnumerateObject())
             {
                 if (!merged.TryGetValue(prop.Name, out var existing))
@@ -154,14 +156,14 @@ internal class PocoModelBuilder
             }
         }
 
-        // Rebuilds JSON text to get a JsonElement back. Keys are not escaped, so a key with a
-        // quote makes this parse fail. The document is never disposed.
+        // Rebuilds JSON text to get a JsonElement back; keys are written as escaped JSON strings.
+        // The document is never disposed.
         return JsonDocument.Parse(
             "{ " +
             string.Join(
                 ", ",
                 merged.Select(kvp =>
-                    "\"" + kvp.Key + "\": " +
+                    JsonSerializer.Serialize(kvp.Key) + ": " +
                     SerializeElement(kvp.Value)))
             + " }").RootElement;
     }
@@ -206,7 +208,7 @@ internal class PocoModelBuilder
                     }
 
                     nullable = false;
-                    return parentClass + NameNormalizer.ToPascalCase(jsonName);
+                    return ResolveClassNameConflict(parentClass + NameNormalizer.ToPascalCase(jsonName));
                 }
 
             case JsonValueKind.Array:
@@ -221,10 +223,10 @@ internal class PocoModelBuilder
 
                     if (first.ValueKind == JsonValueKind.Object)
                     {
-                        var itemClass =
+                        var itemClass = ResolveClassNameConflict(
                             parentClass +
                             NameNormalizer.ToPascalCase(jsonName) +
-                            "Item";
+                            "Item");
 
                         return $"List<{itemClass}>";
                     }
@@ -243,11 +245,11 @@ internal class PocoModelBuilder
                     _options,
                     out nullable);
 
-                // A null value becomes "int?". A string value anywhere else does not change this.
+                // A null value becomes "object?", which takes whatever the real values are.
                 if (element.ValueKind == JsonValueKind.Null)
                 {
                     nullable = true;
-                    type = "int";
+                    type = "object";
                 }
                 // Only a value that stayed plain string is tracked, so GUIDs, dates and numeric
                 // text never become enum members.
@@ -378,8 +380,8 @@ internal class PocoModelBuilder
         return newName;
     }
     /// <summary>
-    /// Any single match makes the whole object a dictionary, so an ordinary key such as
-    /// "first_name" or "id2" is enough.
+    /// Only an object whose keys all match is a dictionary, so one key such as "id2" or "id" among
+    /// ordinary names is not enough.
     /// </summary>
     private bool LooksLikeDictionaryKey(string key)
     {
@@ -392,7 +394,7 @@ internal class PocoModelBuilder
             return true;
 
         // uuid style
-        if (key.Contains("_"))
+        if (Guid.TryParse(key, out _))
             return true;
 
         // dotted keys
@@ -424,7 +426,7 @@ internal class PocoModelBuilder
 
         // 3 ) WE LOOK AT THE KEYS
         bool looksLikeDictionary =
-            props.Any(p => LooksLikeDictionaryKey(p.Name));
+            props.All(p => LooksLikeDictionaryKey(p.Name));
 
         if (looksLikeDictionary)
             return true;

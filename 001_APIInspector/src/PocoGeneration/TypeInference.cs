@@ -30,7 +30,7 @@ internal static class TypeInference
             case JsonValueKind.False:
                 return "bool";
 
-            // Null alone is typed string and flagged nullable. InferType then changes it to int.
+            // Null alone is typed string and flagged nullable. InferType then changes it to object.
             case JsonValueKind.Null:
                 nullable = true;
                 return "string";

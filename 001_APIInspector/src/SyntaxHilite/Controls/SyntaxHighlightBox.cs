@@ -578,7 +578,7 @@ namespace SyntaxHilite.Controls
 
             try
             {
-                JsonDocument.Parse(text);
+                JsonDocument.Parse(text).Dispose();
                 return false;
             }
             catch (JsonException ex)
@@ -768,9 +768,10 @@ namespace SyntaxHilite.Controls
 
         /// <summary>
         /// Maps a plain-text character offset to a TextPointer. Text runs count by their length.
-        /// Each element boundary between two siblings (closing Run, then opening LineBreak or Run)
-        /// counts as one character, which matches the LineBreak layout built by AddTextRun. An
-        /// offset past the end returns ContentEnd.
+        /// Each element boundary between two siblings where one is a LineBreak (closing Run, then
+        /// opening LineBreak, or the reverse) counts as one character, which matches the LineBreak
+        /// layout built by AddTextRun. A boundary between two Runs counts as none. An offset past
+        /// the end returns ContentEnd.
         /// </summary>
         [SuppressMessage("Design", "MA0051:Method is too long", Justification = "<Pending>")]
         private TextPointer AdvanceTextPointerByCharacters(TextPointer startPointer, int characterCount)
@@ -798,11 +799,12 @@ namespace SyntaxHilite.Controls
                 }
                 else if (pointerContext == TextPointerContext.ElementEnd)
                 {
-                    // Only a closing tag directly followed by an opening tag is counted; a single
-                    // Paragraph wraps all inlines, so this counts the break between adjacent
-                    // inlines.
+                    // Only a closing tag directly followed by an opening tag is counted, and only
+                    // when one of the two is a LineBreak; a single Paragraph wraps all inlines, so
+                    // adjacent Runs on one line add nothing.
                     var nextContext = current.GetNextContextPosition(LogicalDirection.Forward);
-                    if (nextContext != null && nextContext.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.ElementStart)
+                    if (nextContext != null && nextContext.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.ElementStart
+                        && (current.GetAdjacentElement(LogicalDirection.Forward) is LineBreak || nextContext.GetAdjacentElement(LogicalDirection.Forward) is LineBreak))
                     {
                         if (remaining == 1)
                         {
