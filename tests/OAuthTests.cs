@@ -228,6 +228,19 @@ public class OAuthTests
         await GetTokenAsync();
         Assert.True(panel.RefreshTokenCommand.CanExecute(null));
         Assert.Equal(3, refreshChanged);
+
+        var changed = new List<string?>();
+        panel.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        panel.RefreshTokenCommand.Execute(null);
+        for (var i = 0; i < 200 && refreshChanged < 4; i++)
+            await Task.Delay(25);
+        Assert.Contains(nameof(panel.TokenPreview), changed);
+        Assert.Contains(nameof(panel.TokenStatusMessage), changed);
+
+        // A cleared token is no longer sent.
+        panel.ClearTokenCommand.Execute(null);
+        await client.CallApiAsync(server.Url + "/api", "");
+        Assert.Null(server.Requests.Last().Headers["Authorization"]);
     }
 
     [Fact]

@@ -96,6 +96,7 @@ public class RequestTests
         Assert.Equal("http://h/b?y=2", app.Suite.RequestUrl);
         Assert.Equal((true, "y", "2"), app.Suite.QueryParams.Single());
         Assert.Equal("http://h/b?y=2", app.Request.RequestUrl);
+        Assert.Equal("http://h/b?y=2", app.QueryParams.GetBuiltUrl());
         await app.Suite.LoadAsync(typed);
         Assert.Equal("http://h/c?z=3", app.Suite.RequestUrl);
         Assert.Empty(app.Suite.QueryParams);

@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Diagnostics;
 using System.Reflection;
 using API_Inspector;
 using API_Inspector.ViewModels;
@@ -62,11 +63,15 @@ public class ViewModelTests
         var build = typeof(ShellViewModel).GetMethod("BuildCurlCommand", BindingFlags.NonPublic | BindingFlags.Static)!;
         var headers = new List<(string Name, string Value)> { ("Content-Type", "text/plain"), ("X-Quote", "it's \"quoted\"") };
         var body = "line 1\nit's line 2";
-        var curl = (string)build.Invoke(null, new object[] { "http://127.0.0.1:9/a?x=\"1\"", HttpAction.PATCH, headers, body })!;
+        const string url = "http://127.0.0.1:9/a?x=\"1\"&sum=$total";
+        var curl = (string)build.Invoke(null, new object[] { url, HttpAction.PATCH, headers, body })!;
 
         Assert.True(CurlCommandParser.TryParse(curl, out var request, out var error), error);
 
-        Assert.Equal("http://127.0.0.1:9/a?x=\"1\"", request.Url);
+        Assert.Equal(url, request.Url);
+        // Pasted into a shell, the command passes the URL on unchanged.
+        var shell = Process.Start(new ProcessStartInfo("sh", new[] { "-c", "curl() { printf %s \"$3\"; }; " + curl }) { RedirectStandardOutput = true })!;
+        Assert.Equal(url, shell.StandardOutput.ReadToEnd());
         Assert.Equal(HttpAction.PATCH, request.Action);
         Assert.Equal(headers, request.Headers);
         Assert.Equal(body, request.Body);
@@ -113,6 +118,12 @@ public class ViewModelTests
         viewModel.State.SecretKey = "Jefe";
         Assert.False(viewModel.Result.Success);
         Assert.False(string.IsNullOrEmpty(viewModel.Result.Error));
+
+        // The template is part of what is signed.
+        viewModel.State.KeyFormat = KeyFormat.Text;
+        viewModel.State.Message = "nothing?";
+        viewModel.State.MessageTemplate = "what do ya want for {message}";
+        Assert.Equal("W9zBRr9gdU5qBCQmCJV1x1oAPwidJzmDnexYuWTsOEM=", viewModel.Result.Signature);
     }
 
     [Fact]
@@ -208,6 +219,43 @@ public class ViewModelTests
         finally
         {
             Directory.SetCurrentDirectory(workingDirectory);
+        }
+    }
+
+    [Fact]
+    public async Task TestExplorer_DataDrivenRequestOnlyFile_CountsEachRowOnce()
+    {
+        using var server = new LoopbackServer(_ => (200, "text/plain", "ok"));
+        var folder = Path.Combine(Path.GetTempPath(), "rows-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var file = Path.Combine(folder, "rows.api");
+        File.WriteAllText(file, """{ "RequestUrl": "{{base}}/item" }""");
+        var data = Path.Combine(folder, "rows.json");
+        File.WriteAllText(data, $$"""[ { "base": "{{server.Url}}" }, { "base": "http://127.0.0.1:1" } ]""");
+        var app = new AppServices();
+        await app.Suite.LoadAsync(file);
+        // The app's Settings.LastFile names the open file, which is the data-driven one.
+        var settings = typeof(TestExplorerViewModel).Assembly.GetType("API_Inspector.Properties.Settings")!.GetProperty("Default")!.GetValue(null)!;
+        var lastFile = settings.GetType().GetProperty("LastFile")!;
+        lastFile.SetValue(settings, file);
+        var workingDirectory = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(folder);
+        try
+        {
+            var explorer = new TestExplorerViewModel(new TestRunner(app.Variables), new FileTestRepository(), app.Credentials,
+                app.Variables, app.Suite, null!) { IsDataDrivenTestsEnabled = true, SelectedDataFilePath = data };
+            explorer.RunAllTestsCommand.Execute(null);
+            for (var i = 0; i < 200 && explorer.FailedTests == 0; i++)
+                await Task.Delay(25);
+
+            Assert.Equal(2, explorer.TotalTests);
+            Assert.Equal(1, explorer.PassedTests);
+            Assert.Equal(1, explorer.FailedTests);
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(workingDirectory);
+            lastFile.SetValue(settings, string.Empty);
         }
     }
 }

@@ -53,8 +53,7 @@ namespace API_Inspector
             Algorithm = algorithm;
             KeyFormat = keyFormat;
             OutputFormat = outputFormat;
-            // A null template becomes empty, which CreatePreview treats as showing the raw
-            // message.
+            // A null template becomes empty, which HmacEngine treats as signing the raw message.
             MessageTemplate = messageTemplate ?? string.Empty;
         }
     }
@@ -67,7 +66,10 @@ namespace API_Inspector
                 throw new ArgumentNullException(nameof(state));
 
             var message = state.Message ?? string.Empty;
-            var previewBase = CreatePreview(message, state.MessageTemplate);
+            var stringToSign = string.IsNullOrWhiteSpace(state.MessageTemplate)
+                ? message
+                : state.MessageTemplate.Replace("{message}", message, StringComparison.Ordinal);
+            var previewBase = CreatePreview(stringToSign);
 
             // No key means nothing to sign; this counts as success with an empty signature so the
             // UI shows no error while typing.
@@ -90,7 +92,7 @@ namespace API_Inspector
                     state.Algorithm,
                     state.SecretKey,
                     state.KeyFormat,
-                    message,
+                    stringToSign,
                     state.OutputFormat);
 
                 return new HmacResult(
@@ -115,15 +117,10 @@ namespace API_Inspector
         }
 
         /// <summary>
-        /// Only the preview applies the template; the signature is always computed over the raw
-        /// message.
+        /// Shows the string that is signed: the message, or the template with {message} replaced.
         /// </summary>
-        private static string CreatePreview(string message, string template)
+        private static string CreatePreview(string preview)
         {
-            var preview = string.IsNullOrWhiteSpace(template)
-                ? message
-                : template.Replace("{message}", message, StringComparison.Ordinal);
-
             // Capped at 120 chars: a 200-char preview becomes its first 117 chars plus "...", 120
             // in all.
             if (preview.Length <= 120)

@@ -84,8 +84,17 @@ namespace API_Inspector
                     await (await HandleWildcardAsync(context.Request, string.Empty)).ExecuteAsync(context);
                 });
 
-                // If start throws, _app stays null, so a later start can retry.
-                await app.StartAsync(cancellationToken);
+                // If start throws, the app is disposed and _app stays null, so a later start can
+                // retry.
+                try
+                {
+                    await app.StartAsync(cancellationToken);
+                }
+                catch
+                {
+                    await app.DisposeAsync();
+                    throw;
+                }
 
                 _app = app;
                 ServerUrl = url;

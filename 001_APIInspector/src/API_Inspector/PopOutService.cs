@@ -92,6 +92,8 @@ namespace API_Inspector
 
                 if (window.IsVisible)
                     window.Close();
+                // The view leaves the window, so the region can take it as its child again.
+                window.Content = null;
             }
 
             // The view is added back to the region it came from, but not activated or navigated

@@ -39,6 +39,10 @@ namespace API_Inspector
 
         // Status bar state machine — one source of truth for the bottom strip.
         private StatusBarController? _statusBar;
+        /// <summary>
+        /// Set once Window_Closing has finished its saves, so the Close it then calls goes through.
+        /// </summary>
+        private bool _closeConfirmed;
 
         /// <summary>
         /// These match the Win32 show-command values SW_SHOWNORMAL and SW_SHOWMINIMIZED.
@@ -167,7 +171,8 @@ namespace API_Inspector
             log.Info("Current app version: " + appVersionLog);
 
             var startPath = Properties.Settings.Default.WorkFolder;
-            if (!string.IsNullOrEmpty(startPath))
+            // A saved folder that no longer exists is skipped, and the current directory is kept.
+            if (!string.IsNullOrEmpty(startPath) && Directory.Exists(startPath))
             {
                 log.Info("Set working folder to: " + startPath);
                 // This changes the process-wide current directory, so later relative paths resolve
@@ -202,10 +207,16 @@ namespace API_Inspector
         /// <summary>
         /// Order matters. The unsaved-changes prompt comes first so Cancel can stop the close
         /// before placement or settings are written. Settings.Save runs last so it persists
-        /// LastFile and WindowPlacement.
+        /// LastFile and WindowPlacement. The close is held until the awaited saves are done, then
+        /// made again.
         /// </summary>
         private async void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            if (_closeConfirmed)
+                return;
+            // Set before the first await: Closing reads Cancel when this handler first returns.
+            e.Cancel = true;
+
             // If the test suite has unsaved changes, prompt the user first.
             if (_testSuite.IsDirty)
             {
@@ -295,6 +306,10 @@ namespace API_Inspector
 
             // Safely save settings (do not dispose the global settings object)
             Properties.Settings.Default.Save();
+
+            _closeConfirmed = true;
+            // Posted, because Close cannot be called while this Closing is still running.
+            Dispatcher.BeginInvoke(new Action(Close));
         }
     }
 }

@@ -86,9 +86,9 @@ namespace API_Inspector
 
             // Up: at t=delayMs → 0, at t=200+delayMs → -6
             anim.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(System.TimeSpan.FromMilliseconds(0 + delayMs))));
-            // The dot rises 6 pixels in 200 ms and then falls back by 600 ms after its delay, so
-            // with repeat the cycle length depends on the delay, for example 840 ms for the third
-            // dot.
+            // The dot rises 6 pixels in 200 ms and then falls back by 600 ms after its delay. Every
+            // dot repeats on the same 840 ms cycle, the third dot's, so the wave keeps its shape.
+            anim.Duration = System.TimeSpan.FromMilliseconds(840);
             anim.KeyFrames.Add(new EasingDoubleKeyFrame(-6, KeyTime.FromTimeSpan(System.TimeSpan.FromMilliseconds(200 + delayMs)), new CubicEase { EasingMode = EasingMode.EaseOut }));
             // Down: at t=600+delayMs → 0
             anim.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(System.TimeSpan.FromMilliseconds(600 + delayMs)), new CubicEase { EasingMode = EasingMode.EaseIn }));

@@ -51,8 +51,9 @@ public static class TextBoxAutoCompleteBehavior
         if (sender is TextBox textBox)
         {
             var suggestions = GetAutoCompleteSuggestions(textBox);
-            // Empty text skips completion, so deleting everything never fills in a suggestion.
-            if (suggestions != null && !string.IsNullOrEmpty(textBox.Text))
+            // Empty text skips completion, so deleting everything never fills in a suggestion. Only
+            // added text is completed, so Backspace can remove the completed part and keep the rest.
+            if (suggestions != null && !string.IsNullOrEmpty(textBox.Text) && e.Changes.Any(c => c.AddedLength > 0))
             {
                 foreach (var item in suggestions)
                 {

@@ -292,7 +292,14 @@ public class AssertionsViewModel : BindableBase
 
         Task.Run(async () =>
         {
-            await _testSuite.RunAllAsync();
+            try
+            {
+                await _testSuite.RunAllAsync();
+            }
+            catch (Exception ex)
+            {
+                log.Error("Running the assertions failed.", ex);
+            }
             // Results are copied on the UI thread because Tests and item properties feed bindings.
             Application.Current.Dispatcher.Invoke(UpdateResultsAndLog);
         });

@@ -258,7 +258,9 @@ namespace API_Inspector.ViewModels
                     // Notify UI of changes
                     RaisePropertyChanged(nameof(IsTokenValid));
                     RaisePropertyChanged(nameof(IsTokenExpired));
+                    RaisePropertyChanged(nameof(TokenStatusMessage));
                     RaisePropertyChanged(nameof(TokenExpirationMessage));
+                    RaisePropertyChanged(nameof(TokenPreview));
                     ((Prism.Commands.DelegateCommand)RefreshTokenCommand).RaiseCanExecuteChanged();
                 }
                 else
@@ -283,6 +285,8 @@ namespace API_Inspector.ViewModels
             // token obtained".
             OAuthConfig.TokenExpiresAt = DateTime.UtcNow;
 
+            // The client sends no Authorization header for an empty token.
+            _rest.SetOAuthToken(string.Empty);
             _testSuite.OAuthConfig = OAuthConfig;
             OAuthErrorMessage = string.Empty;
             HasOAuthError = false;

@@ -67,8 +67,8 @@ namespace API_Inspector.ViewModels
 
 		public string GetBuiltUrl()
 		{
-			// The suite URL is used as-is, including any query string it already has.
-			var baseUrl = string.IsNullOrWhiteSpace(_testSuite.RequestUrl) ? string.Empty : _testSuite.RequestUrl!;
+			// The suite URL's own query string is dropped, because the table already holds it.
+			var baseUrl = GetBaseUrl(_testSuite.RequestUrl);
 			return TestSuite.BuildUrlWithQueryParams(baseUrl, ParamItems.Select(p => (p.Enabled, p.Name, p.Value)));
 		}
 

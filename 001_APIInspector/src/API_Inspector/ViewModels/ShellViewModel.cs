@@ -539,10 +539,10 @@ namespace API_Inspector.ViewModels
         /// </summary>
         private static string BuildCurlCommand(string url, HttpAction action, IReadOnlyList<(string Name, string Value)> headers, string body)
         {
-            // Used for the URL, which sits in double quotes. Backslashes and quotes are escaped,
-            // CR is dropped and LF becomes a literal \n, so the command stays on one line. For
-            // example, a"b becomes a\"b.
-            string EscapeForDoubleQuotes(string value) => value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", string.Empty).Replace("\n", "\\n");
+            // Used for the URL, which sits in double quotes. Backslashes, quotes, $ and ` are
+            // escaped, so a shell expands nothing in it; CR is dropped and LF becomes a literal \n,
+            // so the command stays on one line. For example, a"b becomes a\"b.
+            string EscapeForDoubleQuotes(string value) => value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("$", "\\$").Replace("`", "\\`").Replace("\r", string.Empty).Replace("\n", "\\n");
             // Used inside single quotes, where nothing can be escaped. Each ' closes the quote,
             // adds an escaped quote and reopens, so O'Brien becomes 'O'\''Brien'. CR is removed,
             // but LF is kept inside the quotes.
@@ -685,14 +685,30 @@ namespace API_Inspector.ViewModels
             if (result != true) return;
 
             // LastFile is stored before the save runs, so dirty-state title updates during the
-            // save already use the new name.
+            // save already use the new name. A failed save puts the previous name back.
+            var previousFile = Settings.Default.LastFile;
             Settings.Default.LastFile = dialog.FileName;
-            await _testSuite.SaveAsync(dialog.FileName);
+            try
+            {
+                await _testSuite.SaveAsync(dialog.FileName);
+            }
+            catch (Exception ex)
+            {
+                Settings.Default.LastFile = previousFile;
+                log.Error("Saving the test failed.", ex);
+                MessageBox.Show(ex.Message, Strings.ShellSaveFailedTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             UpdateWindowTitle(dialog.FileName);
         }
 
         private async void ExecuteMenuFileLoadTest()
         {
+            if (!await ConfirmReplaceCurrentTestAsync())
+            {
+                return;
+            }
+
             var dialog = new VistaOpenFileDialog
             {
                 Title = Strings.ShellViewModelOpenFileDialogTitle,
@@ -705,9 +721,20 @@ namespace API_Inspector.ViewModels
             if (result != true) return;
 
             // LastFile is stored before the load runs, so dirty changes raised while loading build
-            // the title from the new file.
+            // the title from the new file. A failed load puts the previous name back.
+            var previousFile = Settings.Default.LastFile;
             Settings.Default.LastFile = dialog.FileName;
-            await _testSuite.LoadAsync(dialog.FileName);
+            try
+            {
+                await _testSuite.LoadAsync(dialog.FileName);
+            }
+            catch (Exception ex)
+            {
+                Settings.Default.LastFile = previousFile;
+                log.Error("Loading the test failed.", ex);
+                MessageBox.Show(ex.ToString(), _cannotLoadFileTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             UpdateWindowTitle(dialog.FileName);
         }
 

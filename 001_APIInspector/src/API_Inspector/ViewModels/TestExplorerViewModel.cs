@@ -442,11 +442,11 @@ internal class TestExplorerViewModel : BindableBase, ITestExplorerRefresher
                             fileItem.FailedTestCount++;
                         }
 
-                        // A failed call counts as one failure per active test case for this row,
-                        // and at least one so a request-only run still records the failed
-                        // iteration. For example, three active cases over two rows with both calls
-                        // failing add six to the total and failed counts.
-                        var apiFailureCount = Math.Max(activeIndexes.Count, 1);
+                        // A failed call counts as one failure per active test case for this row.
+                        // A request-only run counted its iteration above, as its total already
+                        // holds one per row. For example, three active cases over two rows with
+                        // both calls failing add six to the total and failed counts.
+                        var apiFailureCount = activeIndexes.Count;
                         fileItem.TotalTestCount += apiFailureCount;
                         fileItem.FailedTestCount += apiFailureCount;
 
@@ -467,6 +467,12 @@ internal class TestExplorerViewModel : BindableBase, ITestExplorerRefresher
                         // Assertions are skipped for this row because there is no response to
                         // check them against.
                         continue;
+                    }
+
+                    // A request-only iteration passes when its call gets a response.
+                    if (requestOnlyDataDrivenRun)
+                    {
+                        fileItem.PassedTestCount++;
                     }
 
                     foreach (var testIndex in activeIndexes)
