@@ -354,7 +354,8 @@ namespace Engine
 
         /// <summary>
         /// Attempts to parse a JSON array segment that may include one or more indices.
-        /// For example: "matrix[0][1]" returns prop="matrix", indices=[0,1].
+        /// For example: "matrix[0][1]" returns prop="matrix", indices=[0,1], and "[0][1]" returns
+        /// prop="", indices=[0,1].
         /// </summary>
         private static bool TryParseArraySegment(
             string segment,
@@ -364,8 +365,8 @@ namespace Engine
             prop = "";
             indices = new List<int>();
 
-            // Match "name[0][1]..."
-            var m = Regex.Match(segment, @"^([^\[]+)((\[\d+\])+)$");
+            // Match "name[0][1]..." or "[0][1]..."
+            var m = Regex.Match(segment, @"^([^\[]*)((\[\d+\])+)$");
             if (!m.Success)
                 return false;
 
@@ -390,31 +391,27 @@ namespace Engine
             string seg = segments[index];
             log.Info($"[JsonPath] Segment='{seg}' Index={index}");
 
-            // Handle segments that are only indices at the beginning (like "[0].name" or "[0][1]")
-            if (Regex.IsMatch(seg, @"^(\[\d+\])+$"))
+            // Handle segments that start with [index] at the beginning (like "[0].name")
+            if (Regex.IsMatch(seg, @"^\[\d+\]$"))
             {
-                foreach (Match im in Regex.Matches(seg, @"\d+"))
-                {
-                    if (element.ValueKind != JsonValueKind.Array)
-                        return null;
+                if (element.ValueKind != JsonValueKind.Array)
+                    return null;
 
-                    // Indices are non-negative because the pattern allows only digits; an oversized
-                    // number makes int.Parse throw, which fails the path.
-                    int arrayIndex = int.Parse(im.Value);
-                    if (arrayIndex >= element.GetArrayLength())
-                        return null;
+                // Indices are non-negative because the pattern allows only digits; an oversized
+                // number makes int.Parse throw, which fails the path.
+                int arrayIndex = int.Parse(Regex.Match(seg, @"\d+").Value);
+                if (arrayIndex >= element.GetArrayLength())
+                    return null;
 
-                    element = element[arrayIndex];
-                }
-
-                return ResolvePath(element, segments, index + 1);
+                return ResolvePath(element[arrayIndex], segments, index + 1);
             }
 
-            // Handle array segments like "items[0]" or "matrix[0][1]"
+            // Handle array segments like "items[0]" or "matrix[0][1]", or "[0][1]" at the beginning
             if (TryParseArraySegment(seg, out string prop, out var indices))
             {
-                // Access property first
-                if (!element.TryGetProperty(prop, out var arr))
+                // Access property first; indices alone start at the element itself
+                var arr = element;
+                if (prop.Length > 0 && !element.TryGetProperty(prop, out arr))
                     return null;
 
                 // Traverse multiple array indexes sequentially
