@@ -293,8 +293,8 @@ public sealed class HarService
     }
 
     /// <summary>
-    /// Names and values are written percent-encoded, as in the URL, so the import's decoding gives
-    /// back the same text.
+    /// Names and values are written percent-encoded as the suite's URL carries them, so the import's
+    /// decoding gives back the same text.
     /// </summary>
     private static List<HarQueryParameter> BuildQueryParameters(string requestUrl, IReadOnlyList<(bool Status, string Name, string Value)> queryParams)
     {
@@ -306,8 +306,8 @@ public sealed class HarService
                 .Where(q => q.Status && !string.IsNullOrWhiteSpace(q.Name))
                 .Select(q => new HarQueryParameter
                 {
-                    Name = Uri.EscapeDataString(q.Name),
-                    Value = Uri.EscapeDataString(q.Value ?? string.Empty)
+                    Name = TestSuite.EncodeQueryPart(q.Name),
+                    Value = TestSuite.EncodeQueryPart(q.Value)
                 }));
         }
 
@@ -315,7 +315,7 @@ public sealed class HarService
             return result;
 
         return ParseQueryFromUrl(requestUrl)
-            .Select(q => new HarQueryParameter { Name = Uri.EscapeDataString(q.Name), Value = Uri.EscapeDataString(q.Value) })
+            .Select(q => new HarQueryParameter { Name = TestSuite.EncodeQueryPart(q.Name), Value = TestSuite.EncodeQueryPart(q.Value) })
             .ToList();
     }
 

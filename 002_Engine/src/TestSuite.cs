@@ -235,7 +235,7 @@ namespace Engine
             return baseUrl + (baseUrl?.Contains('?') == true ? "&" : "?") + query;
         }
 
-        private static string EncodeQueryPart(string text) =>
+        internal static string EncodeQueryPart(string text) =>
             string.Concat(Regex.Split(text ?? string.Empty, @"(\{\{[^{}]*\}\})")
                 .Select((part, index) => index % 2 == 1 ? part : Uri.EscapeDataString(part)));
 
