@@ -15,7 +15,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Engine;
 using Engine.OAuth;
-using log4net.Core;
 using Prism.Ioc;
 using Prism.Navigation.Regions;
 using Prism.Unity;
@@ -171,7 +170,7 @@ namespace API_Inspector
         {
             try
             {
-                log.Error($"Dispatcher unhandled exception: " + e.Exception.ToString());
+                log.Error("Dispatcher unhandled exception: " + e.Exception);
                 MessageBox.Show(e.Exception.ToString(), "Dispatcher Unhandled Exception", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             catch (Exception ex)
@@ -219,10 +218,8 @@ namespace API_Inspector
             string version = Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "unknown";
             log.Info("API Inspector Version: " + version);
 
-            string machineName = Environment.MachineName;
-            log.Info("Machine Name: " + machineName);
-            string userName = Environment.UserName;
-            log.Info("User Name: " + userName);
+            log.Info("Machine Name: " + Environment.MachineName);
+            log.Info("User Name: " + Environment.UserName);
             // Launch counter is incremented and saved on each start, so it counts starts rather
             // than successful sessions.
             int launches = API_Inspector.Properties.Settings.Default.AppLaunches;
@@ -250,12 +247,12 @@ namespace API_Inspector
         /// </param>
         protected override void RegisterTypes(IContainerRegistry containerRegistry)
         {
-            //// 2. Credentials Loader
+            // Credentials loader
             // The folder is read on every load, so Open Folder reloads the chosen folder's file.
             containerRegistry.RegisterSingleton<ICredentialsLoader>(
                  c => new CredentialsLoader(() => API_Inspector.Properties.Settings.Default.WorkFolder));
 
-            // 2.5 Credentials Store
+            // Credentials store
             containerRegistry.RegisterSingleton<ICredentialsStore>(c =>
             {
                 // When loading credentials fails, an empty store is created in WorkFolder and
@@ -274,37 +271,37 @@ namespace API_Inspector
                 return store;
             });
 
-            // 3. Variable Store
+            // Variable store
             containerRegistry.RegisterSingleton<IVariableStore>(
                 c => new VariableStore(
                     c.Resolve<ICredentialsStore>()));
 
-            // 4. REST API Client
+            // REST API client
             containerRegistry.RegisterSingleton<IRestApiClient>(
                 c => new RestApiClient(
                     c.Resolve<ICredentialsStore>(),
                     c.Resolve<IVariableStore>()));
 
-            // 5. Test Runner
+            // Test runner
             containerRegistry.RegisterSingleton<ITestRunner>(
                 c => new TestRunner(
                     c.Resolve<IVariableStore>()));
 
-            // 5.5 Test Repository
+            // Test repository
             containerRegistry.RegisterSingleton<ITestRepository, FileTestRepository>();
 
-            // 6. Test Suite
+            // Test suite
             containerRegistry.RegisterSingleton<ITestSuite>(
                 c => new TestSuite(
                     c.Resolve<ITestRunner>(),
                     c.Resolve<ITestRepository>(),
                     c.Resolve<IVariableStore>()));
             
-            // 7. Test Explorer View Model
+            // Test Explorer view model
             containerRegistry.RegisterSingleton<TestExplorerViewModel, TestExplorerViewModel>();
             containerRegistry.RegisterSingleton<ITestExplorerRefresher>(c => c.Resolve<TestExplorerViewModel>());
 
-            // 8. Shell services, shared by every view that asks for them
+            // Shell services, shared by every view that asks for them
             containerRegistry.RegisterSingleton<IStatusBarService, StatusBarService>();
             containerRegistry.RegisterSingleton<IPopOutService, PopOutService>();
             containerRegistry.RegisterSingleton<IMockApiServerService, MockApiServerService>();
@@ -320,7 +317,7 @@ namespace API_Inspector
                     c.Resolve<IPopOutService>(),
                     c.Resolve<RequestViewModel>()));
 
-            // 9. Views, under the names the menu and NavigationOrder navigate to
+            // Views, under the names the menu and NavigationOrder navigate to
             containerRegistry.RegisterForNavigation<Request>("Request");
             containerRegistry.RegisterForNavigation<QueryParams>("QueryParams");
             containerRegistry.RegisterForNavigation<Variables>("Variables");

@@ -2,7 +2,6 @@ using log4net.Layout;
 using log4net.Layout.Pattern;
 using System;
 using log4net.Util;
-using log4net.Layout.Pattern;
 using log4net.Core;
 using System.IO;
 

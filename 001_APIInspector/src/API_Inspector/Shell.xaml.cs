@@ -47,8 +47,8 @@ namespace API_Inspector
         /// <summary>
         /// These match the Win32 show-command values SW_SHOWNORMAL and SW_SHOWMINIMIZED.
         /// </summary>
-        private const int SwShownormal = 1;
-        private const int SwShowminimized = 2;
+        private const int SwShowNormal = 1;
+        private const int SwShowMinimized = 2;
 
         public Shell(ITestSuite testSuite, IContainerProvider containerProvider)
         {
@@ -86,7 +86,7 @@ namespace API_Inspector
                     // Saved flags are dropped, so the placement is applied with no flags.
                     w.flags = 0;
                     // Convert "minimized" to a normal show command so the app never starts hidden
-                    w.showCmd = (w.showCmd == SwShowminimized) ? SwShownormal : w.showCmd;
+                    w.showCmd = (w.showCmd == SwShowMinimized) ? SwShowNormal : w.showCmd;
                     var helper = new WindowInteropHelper(this);
                     SetWindowPlacement(helper.Handle, ref w);
                 }

@@ -72,7 +72,7 @@ namespace API_Inspector.ViewModels
         private ICommand _SaveResponseCommand;
         public ICommand CopyResponseCommand => _CopyResponseCommand;
         public ICommand GeneratePocoCommand => _GeneratePocoCommand;
-        public ICommand SaveResponceCommand => _SaveResponseCommand;
+        public ICommand SaveResponseCommand => _SaveResponseCommand;
 
         public required IList<string> HttpActions { init; get; }
 

@@ -31,7 +31,7 @@ namespace API_Inspector.ViewModels
         public ICommand MenuFileSaveTestCommand => _menuFileSaveTestCommand;
         public ICommand MenuFileLoadTestCommand => _menuFileLoadTestCommand;
         public ICommand MenuViewRequestCommand => _menuViewRequestCommand;
-        public ICommand MenuViewAssetionsCommand => _menuViewAssertionsCommand;
+        public ICommand MenuViewAssertionsCommand => _menuViewAssertionsCommand;
         public ICommand MenuViewLogViewCommand => _menuViewLogCommand;
         public ICommand MenuHelpAboutCommand => _menuHelpAboutCommand;
         public ICommand MenuHelpHelpCommand => _menuHelpHelpCommand;
@@ -1044,7 +1044,7 @@ namespace API_Inspector.ViewModels
                 TestSuite.BuildUrlWithQueryParams(request.Url, request.QueryParams),
                 request.Body,
                 request.Action,
-                log4net.LogManager.GetLogger(typeof(ShellViewModel)),
+                log,
                 suite.HttpVersion);
             // The captured response is added as a test context after the request is set, so the
             // imported response sits next to the imported request.

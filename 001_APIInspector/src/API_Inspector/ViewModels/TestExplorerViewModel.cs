@@ -1071,12 +1071,12 @@ internal class TestExplorerViewModel : BindableBase, ITestExplorerRefresher
             return true;
         }
 
-        if (suite.Headers.Any(h => ContainsVariablePlaceholder(h.Item1) || ContainsVariablePlaceholder(h.Item2)))
+        if (suite.Headers.Any(h => ContainsVariablePlaceholder(h.Name) || ContainsVariablePlaceholder(h.Value)))
         {
             return true;
         }
 
-        if (suite.QueryParams.Any(q => ContainsVariablePlaceholder(q.Item2) || ContainsVariablePlaceholder(q.Item3)))
+        if (suite.QueryParams.Any(q => ContainsVariablePlaceholder(q.Key) || ContainsVariablePlaceholder(q.Value)))
         {
             return true;
         }
