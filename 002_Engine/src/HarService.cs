@@ -209,7 +209,7 @@ public sealed class HarService
         }
         catch (JsonException ex)
         {
-            throw new InvalidOperationException($"Invalid HAR JSON.", ex);
+            throw new InvalidOperationException("Invalid HAR JSON.", ex);
         }
 
         if (harFile?.Log is null)
@@ -264,7 +264,7 @@ public sealed class HarService
             }
         }
 
-        var responseTiming = entry.Response;
+        var response = entry.Response;
         // A positive entry time wins; otherwise the Wait timing is used, clamped to at least 0.
         var responseTime = entry.Time > 0
             ? entry.Time
@@ -272,9 +272,9 @@ public sealed class HarService
 
         // A missing response still yields a result, with status 0 and empty type and body.
         var importedResponse = new HarImportedResponse(
-            responseTiming?.Status ?? 0,
-            responseTiming?.Content?.MimeType ?? string.Empty,
-            responseTiming?.Content?.Text ?? string.Empty,
+            response?.Status ?? 0,
+            response?.Content?.MimeType ?? string.Empty,
+            response?.Content?.Text ?? string.Empty,
             responseTime);
 
         // The query is returned separately, so it is removed from the URL to avoid applying it
@@ -347,16 +347,16 @@ public sealed class HarService
 
         // Relative URLs are accepted too; for those the query is cut out by hand because a
         // relative Uri does not expose Query.
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var absoluteUri)
-            && !Uri.TryCreate(url, UriKind.Relative, out absoluteUri))
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)
+            && !Uri.TryCreate(url, UriKind.Relative, out uri))
         {
             return values;
         }
 
         string query;
-        if (absoluteUri.IsAbsoluteUri)
+        if (uri.IsAbsoluteUri)
         {
-            query = absoluteUri.Query;
+            query = uri.Query;
         }
         else
         {
@@ -388,11 +388,11 @@ public sealed class HarService
                 continue;
             }
 
-            var separatorName = DecodeHarComponent(part.Substring(0, index));
+            var paramName = DecodeHarComponent(part.Substring(0, index));
             var value = DecodeHarComponent(part.Substring(index + 1));
 
-            if (!string.IsNullOrWhiteSpace(separatorName))
-                values.Add((separatorName, value));
+            if (!string.IsNullOrWhiteSpace(paramName))
+                values.Add((paramName, value));
         }
 
         return values;

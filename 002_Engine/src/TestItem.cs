@@ -25,7 +25,7 @@ namespace Engine
         /// </summary>
         [System.Text.Json.Serialization.JsonIgnore]
         public IEnumerable<ComparisonOperator> Operators =>
-            Enum.GetValues(typeof(ComparisonOperator)).Cast<ComparisonOperator>();
+            Enum.GetValues<ComparisonOperator>();
 
         public TestResult Result { get; set; } = TestResult.NotRun;
     }

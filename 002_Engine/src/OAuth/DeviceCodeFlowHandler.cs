@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using log4net;
-using Engine.OAuth;
 
 namespace Engine.OAuth
 {
