@@ -2,7 +2,6 @@ using System.Text;
 using Engine;
 using log4net;
 using log4net.Appender;
-using log4net.Config;
 using log4net.Core;
 using log4net.Layout;
 using log4net.Repository.Hierarchy;
