@@ -48,7 +48,7 @@ public class AssertionsViewModel : BindableBase
         }
 
         public IEnumerable<ComparisonOperator> Operators =>
-            Enum.GetValues(typeof(ComparisonOperator)).Cast<ComparisonOperator>();
+            Enum.GetValues<ComparisonOperator>();
 
         public string Value
         {
@@ -81,10 +81,10 @@ public class AssertionsViewModel : BindableBase
     private bool _isSyncingFromSuite;
 
     public IEnumerable<ComparisonOperator> Operators =>
-        Enum.GetValues(typeof(ComparisonOperator)).Cast<ComparisonOperator>();
+        Enum.GetValues<ComparisonOperator>();
 
     public IEnumerable<TestType> TestTypes =>
-        Enum.GetValues(typeof(TestType)).Cast<TestType>();
+        Enum.GetValues<TestType>();
 
     public IReadOnlyList<string> MimeTypes { get; }
 
@@ -382,7 +382,7 @@ public class AssertionsViewModel : BindableBase
             };
         }
 
-        log.Info(@"Assertions:");
+        log.Info("Assertions:");
         foreach (var vmTest in Tests)
         {
             // Matching ignores Option, so two JsonPath checks with the same operator and value
@@ -394,9 +394,7 @@ public class AssertionsViewModel : BindableBase
 
             if (engineTest != null)
             {
-                string line =
-                    $"{vmTest.Type.ToDisplayString()} {vmTest.Operator.ToDisplayString()} {vmTest.Value} => {vmTest.Result}";
-                log.Info(line);
+                log.Info($"{vmTest.Type.ToDisplayString()} {vmTest.Operator.ToDisplayString()} {vmTest.Value} => {vmTest.Result}");
             }
         }
     }
@@ -408,7 +406,7 @@ public class AssertionsViewModel : BindableBase
         string mimeTypesPath = Path.Combine(AppContext.BaseDirectory, "MimeTypes.txt");
         if (!File.Exists(mimeTypesPath))
         {
-            log.Warn(@"MIME types file not found: " + mimeTypesPath);
+            log.Warn("MIME types file not found: " + mimeTypesPath);
             return [];
         }
 
@@ -425,12 +423,11 @@ public class AssertionsViewModel : BindableBase
         }
         catch (Exception exception)
         {
-            log.Warn(@"Failed to load MIME types from " + mimeTypesPath, exception);
+            log.Warn("Failed to load MIME types from " + mimeTypesPath, exception);
             return [];
         }
     }
 
-#pragma warning disable CA1822
     private void OnGenerateQuickTests()
     {
         TestContext? context = _testSuite.LastTestContext;
@@ -548,7 +545,6 @@ public class AssertionsViewModel : BindableBase
             Tests.Add(test);
         }
     }
-#pragma warning restore CA1822
 
     private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(AssertionsViewModel));
 }
